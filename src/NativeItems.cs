@@ -532,7 +532,7 @@ static class PageStorage
     public static bool Matches(ZDO zdo, Core.ModulePages state) =>
         state.Matches(zdo.GetByteArray(Payload), i => zdo.GetByteArray(Keys[i]));
 
-    public static void Save(ZDO zdo, Core.ModulePages state, Core.ModulePages previous)
+    public static void Save(ZDO zdo, Core.ModulePages state, Core.ModulePages previous = null)
     {
         // After writing, the stored manifest and pages are read back, and an IOException is thrown
         // if they do not match state.

@@ -207,7 +207,7 @@ internal sealed class TerminalSession : ITerminal, IWithdrawal
     }
     public Result AutoStore(Core.DepositMode mode, string[] pinnedPrefabs)
     {
-        if (pinnedPrefabs is null || mode is not (Core.DepositMode.Off or Core.DepositMode.ExistingMaterials or Core.DepositMode.All)) return Failed();
+        if (pinnedPrefabs is null || mode is not (Core.DepositMode.Materials or Core.DepositMode.ExistingMaterials or Core.DepositMode.All)) return Failed();
         // The GUI sends prefab names, not item identities.
         var pins = new HashSet<string>(pinnedPrefabs, StringComparer.Ordinal);
         int requested = 0;

@@ -219,7 +219,7 @@ namespace RunicStorage
         {
             requested = moved = 0;
             if (rows <= 0 || stars == null || !NativeItems.ValidLayout(local) || rows > local.GetHeight() ||
-                (mode != DepositMode.MarkedOnly && mode != DepositMode.ExistingMaterials && mode != DepositMode.All) ||
+                (mode != DepositMode.Materials && mode != DepositMode.ExistingMaterials && mode != DepositMode.All) ||
                 (mode == DepositMode.ExistingMaterials && existing == null)) return false;
             for (int i = 0; i < entries.LocalCount; i++) {
                 var entry = entries.Local(i);
@@ -233,10 +233,10 @@ namespace RunicStorage
                 var entry = entries.Local(i);
                 var item = entry.Original;
                 // Rules.AutoStoreEligible decides each stack from the mode, its protection,
-                // whether it is in row 0, the starred set, whether it is a consumable and whether
+                // whether it is in row 0, the starred set, whether it is a material and whether
                 // it is already stored.
                 if (!Rules.AutoStoreEligible(mode, isProtected(item), item.m_gridPos.y == 0,
-                    stars.Contains(entry.Prefab), item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Consumable,
+                    stars.Contains(entry.Prefab), item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Material,
                     existing != null && existing.Contains(entry.Prefab))) continue;
                 // Checked arithmetic throws on overflow rather than wrapping. moved can fall short
                 // of requested: stacks of 50 and 20 with room for 60 give requested 70 and moved
@@ -275,12 +275,12 @@ namespace RunicStorage
             // deposit aborts before anything moves.
             if (NativeItems.Protected(player, item) || !local.ContainsItem(item))
                 throw new InvalidOperationException("Equipment changed during deposit.");
-            int stored = NativeItems.Move(local, item, amount, targets);
+            int deposited = NativeItems.Move(local, item, amount, targets);
             // Any remainder left in local is equipped again, so the player keeps the equipped
             // stack that did not move.
             if (local.ContainsItem(item) && !player.EquipItem(item, false))
                 throw new InvalidOperationException("Could not restore unstored equipment.");
-            return stored;
+            return deposited;
         }
     }
 

@@ -263,7 +263,7 @@ namespace RunicStorage.Assets
             snap.transform.localPosition = new Vector3(x, 0f, z);
         }
 
-        static void Box(GameObject obj, float x, float y, float z, float centerY, float centerX = 0f, float centerZ = 0f)
+        static void Box(GameObject obj, float x, float y, float z, float centerY = 0f, float centerX = 0f, float centerZ = 0f)
         {
             BoxCollider collider = obj.AddComponent<BoxCollider>();
             collider.center = new Vector3(centerX, centerY, centerZ);

@@ -9,7 +9,6 @@ using System;
 using System.Reflection;
 using HarmonyLib;
 using UnityEngine;
-using ItemDrop = global::ItemDrop;
 
 namespace RunicStorage.UI {
   // Harmony patches that route Valheim's inventory clicks, drags and split dialog to the storage dialog while it is open.

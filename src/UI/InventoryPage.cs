@@ -17,6 +17,7 @@ using TMPro;
 using HarmonyLib;
 using BepInEx;
 using BepInEx.Bootstrap;
+using RunicStorage.Data;
 
 namespace RunicStorage.UI;
 
@@ -166,7 +167,7 @@ internal sealed class InventoryPage : Page
     {
         search.SetTextWithoutNotify("");
         model.Query = "";
-        model.Category = Filter.All;
+        model.Category = Filter.Everything;
         Redraw(true);
     }
 

@@ -13,8 +13,7 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
-using static RunicStorage.Controls;
-using static RunicStorage.Controls.Gui;
+using static RunicStorage.UI.Controls;
 
 namespace RunicStorage.UI;
 
@@ -95,8 +94,8 @@ internal sealed class ScrollingRows
             // Midline of the row background; for height 50 it is 24, so the title starts 23 above
             // it and the note 1 below it.
             float centre = (height - 2) * .5f;
-            title = Label(rect, "", wide, centre - 23, text, 25, 20, Color.white, lower: false);
-            note = Label(rect, "", wide, centre + 1, text, 21, 16, Soft, lower: false);
+            title = Label(rect, "", wide, centre - 23, text, 25, 20, Color.white);
+            note = Label(rect, "", wide, centre + 1, text, 21, 16, Soft);
             number = Label(rect, "", width - numberWidth - 8, 0, numberWidth, height - 2, 21, Bone, TextAlignmentOptions.Right, false, false);
         }
 
@@ -135,7 +134,7 @@ internal sealed class ScrollingRows
         internal void Highlight(bool selected)
         {
             accent.enabled = selected;
-            title.color = selected ? ValheimYellow : Color.white;
+            title.color = selected ? Gui.ValheimYellow : Color.white;
         }
 
         /// <summary>Paints the current occupant; missing detail lines are empty strings.</summary>

@@ -13,8 +13,7 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
-using static RunicStorage.Controls;
-using static RunicStorage.Controls.Gui;
+using static RunicStorage.UI.Controls;
 
 namespace RunicStorage.UI;
 
