@@ -1,9 +1,9 @@
 /*
  * The host's part of the start: what the game and BepInEx do around the plug-in, and no more. It
- * builds the stand-in game's prefabs (items, stations, vanilla pieces, the hammer, the player),
- * loads RunicPlugin through the BepInEx stand-in's chainloader, raises Jotunn's two events where
- * Jotunn raises them, starts the world as host (with or without a local player) or joins one, and
- * runs frames.
+ * builds the stand-in game's prefabs (items, stations and their recipes, vanilla pieces, the hammer,
+ * the player), loads RunicPlugin through the BepInEx stand-in's chainloader, raises Jotunn's two
+ * events where Jotunn raises them, starts the world as host (with or without a local player) or
+ * joins one, and runs frames.
  */
 using System;
 using System.Collections.Generic;
@@ -26,6 +26,8 @@ namespace RunicStorage.Example
         public int Port = -1;
         public string Join;
         public bool Dedicated;
+        /// <summary>The host is listed on the game's community server list.</summary>
+        public bool Public;
         public bool Graphics;
         /// <summary>Writes each log line to the console as it comes.</summary>
         public bool Echo;
@@ -37,6 +39,8 @@ namespace RunicStorage.Example
         public readonly HostOptions Options;
         public Player Player => Player.m_localPlayer;
         public int ListenPort { get; private set; }
+        /// <summary>A joined game's connection to its host.</summary>
+        public ServerLink Link { get; private set; }
         GameObject prefabs, main;
         static Host current;
 
@@ -48,7 +52,8 @@ namespace RunicStorage.Example
             ("Silver", ItemDrop.ItemData.ItemType.Material, 50), ("BlackMetal", ItemDrop.ItemData.ItemType.Material, 50),
             ("Eitr", ItemDrop.ItemData.ItemType.Material, 50), ("FlametalNew", ItemDrop.ItemData.ItemType.Material, 50),
             ("SurtlingCore", ItemDrop.ItemData.ItemType.Material, 50), ("Raspberry", ItemDrop.ItemData.ItemType.Consumable, 50),
-            ("Torch", ItemDrop.ItemData.ItemType.Torch, 1), ("Club", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1) };
+            ("Torch", ItemDrop.ItemData.ItemType.Torch, 1), ("Club", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1),
+            ("Copper", ItemDrop.ItemData.ItemType.Material, 50), ("Tin", ItemDrop.ItemData.ItemType.Material, 50) };
 
         Host(HostOptions options) { Options = options; }
 
@@ -89,6 +94,13 @@ namespace RunicStorage.Example
                 go.AddComponent<CraftingStation>().m_name = station.Item2;
                 table.m_pieces.Add(go);
             }
+            // An upgrader station raises carried items' quality in place.
+            var upgrader = Piece("piece_upgrader", "$piece_upgrader");
+            var anvil = upgrader.AddComponent<CraftingStation>();
+            anvil.m_name = "$piece_upgrader";
+            anvil.m_upgrader = true;
+            table.m_pieces.Add(upgrader);
+            Recipes(db, table);
             foreach (var name in new[] { "wood_floor", "stone_wall_2x1", "piece_chest_wood" }) table.m_pieces.Add(Piece(name, "$" + name));
             var ward = Piece("guard_stone", "$piece_guardstone");
             ward.AddComponent<PrivateArea>();
@@ -97,8 +109,8 @@ namespace RunicStorage.Example
             PrefabManager.RaiseVanillaPrefabsAvailable();
             PieceManager.RegisterPieces();
             // The world: host (with its own player unless dedicated) or a joined game.
-            if (o.Join != null) ZNet.ConfigureClient(ZTcpSocket.Connect(o.Join, o.Port));
-            else ZNet.ConfigureServer(new World(o.World, FileHelpers.FileSource.Local), o.Dedicated);
+            if (o.Join != null) ZNet.ConfigureClient(Link = new ServerLink(ZTcpSocket.Connect(o.Join, o.Port)));
+            else ZNet.ConfigureServer(new World(o.World, FileHelpers.FileSource.Local), o.Dedicated, o.Port >= 0, o.Public);
             var net = main.AddComponent<ZNet>();
             if (o.Join == null && o.Port >= 0) ListenPort = net.Listen(o.Port);
             var camera = new GameObject("Main Camera") { tag = "MainCamera" };
@@ -110,7 +122,13 @@ namespace RunicStorage.Example
             gui.AddComponent<KeyHints>();
             new GameObject("InventoryGui").transform.SetParent(gui.transform, false);
             gui.transform.Find("InventoryGui").gameObject.AddComponent<InventoryGui>();
-            if (o.Dedicated) return;
+            if (o.Dedicated)
+            {
+                // A dedicated server runs the game without a character.
+                Game.SetProfile(null, FileHelpers.FileSource.Local);
+                main.AddComponent<Game>();
+                return;
+            }
             var player = new GameObject("Player");
             player.transform.SetParent(prefabs.transform, false);
             player.AddComponent<ZNetView>();
@@ -133,6 +151,19 @@ namespace RunicStorage.Example
             return drop;
         }
 
+        /// <summary>Bronze at the forge (Copper 2, Tin 1); a club goes up a quality at the upgrader for Resin 2 a level.</summary>
+        static void Recipes(ObjectDB db, PieceTable table)
+        {
+            ItemDrop Drop(string name) => db.GetItemPrefab(name).GetComponent<ItemDrop>();
+            CraftingStation Station(string name) => table.m_pieces.Find(p => p.name == name).GetComponent<CraftingStation>();
+            Drop("Club").m_itemData.m_shared.m_maxQuality = 4;
+            var bronze = new Recipe { name = "Recipe_Bronze", m_item = Drop("Bronze"), m_craftingStation = Station("forge") };
+            bronze.m_resources = new[] { new Piece.Requirement { m_resItem = Drop("Copper"), m_amount = 2 }, new Piece.Requirement { m_resItem = Drop("Tin"), m_amount = 1 } };
+            var club = new Recipe { name = "Recipe_Club", m_item = Drop("Club"), m_craftingStation = Station("piece_upgrader") };
+            club.m_resources = new[] { new Piece.Requirement { m_resItem = Drop("Resin"), m_amount = 0, m_amountPerLevel = 2, m_upgraderResource = true } };
+            db.m_recipes.AddRange(new[] { bronze, club });
+        }
+
         GameObject Piece(string name, string token)
         {
             var go = new GameObject(name);
@@ -145,7 +176,15 @@ namespace RunicStorage.Example
 
         void Record(string line) { lock (Log) Log.Add(line); if (Options.Echo) System.Console.WriteLine(line); }
 
-        public void Frames(int count) => EngineHost.RunFrames(count);
+        /// <summary>Runs frames; a networked game keeps about the clock's pace, as the games it talks to do.</summary>
+        public void Frames(int count)
+        {
+            for (int i = 0; i < count; i++)
+            {
+                EngineHost.RunFrame();
+                if (Options.Port >= 0) System.Threading.Thread.Sleep(8);
+            }
+        }
 
         /// <summary>Leaves the world (the game's own shutdown), unloads the plug-in and clears the engine.</summary>
         public void Stop()
@@ -154,6 +193,7 @@ namespace RunicStorage.Example
             Frames(1);
             BepInEx.Logging.Logger.LineLogged -= Record;
             EngineHost.Reset();
+            ZInput.Reset();
             if (current == this) current = null;
         }
     }

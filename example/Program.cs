@@ -1,6 +1,6 @@
 /*
  * The start: `RunicStorage.Example [session-file] [--folder DIR] [--host PORT | --join ADDRESS:PORT]
- * [--dedicated] [--character NAME] [--graphics]`. Starts the stand-in game with the plug-in loaded
+ * [--dedicated] [--public] [--character NAME] [--graphics]`. Starts the stand-in game with the plug-in loaded
  * and plays the session file (sample.session by default), printing what it asks to print.
  */
 using System;
@@ -23,11 +23,13 @@ namespace RunicStorage.Example
                         var parts = args[++i].Split(':');
                         options.Join = parts[0]; options.Port = int.Parse(parts[1]); break;
                     case "--dedicated": options.Dedicated = true; break;
+                    case "--public": options.Public = true; break;
                     case "--character": options.Character = args[++i]; break;
                     case "--graphics": options.Graphics = true; break;
                     default: file = args[i]; break;
                 }
             var host = Host.Start(options);
+            if (host.ListenPort > 0) System.Console.WriteLine("Listening on 127.0.0.1:" + host.ListenPort);
             try { new Session(host, System.Console.Out).Play(File.ReadAllLines(file)); }
             finally { host.Stop(); }
             return 0;

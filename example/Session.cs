@@ -125,9 +125,9 @@ namespace RunicStorage.Example
                         output.WriteLine($"bag {item.m_gridPos.x},{item.m_gridPos.y}: {item.m_shared.m_name} x{item.m_stack}");
                     break;
                 case "dialog":
-                    var dialog = Live<Canvas>().Where(c => c.gameObject.activeInHierarchy && c.name.StartsWith("RunicStorage")).ToList();
+                    var dialog = Live<RectTransform>().Where(r => r.name == "RunicStorage").ToList();
                     foreach (var text in dialog.SelectMany(c => c.GetComponentsInChildren<TMP_Text>(false)))
-                        if (!string.IsNullOrWhiteSpace(text.text)) output.WriteLine("dialog " + text.gameObject.name + ": " + text.text.Replace("\n", " | "));
+                        if (text.enabled && !string.IsNullOrWhiteSpace(text.text)) output.WriteLine("dialog " + text.gameObject.name + ": " + text.text.Replace("\n", " | "));
                     break;
                 case "messages":
                     var history = MessageHud.instance.History;

@@ -65,7 +65,7 @@ internal sealed class ScrollingRows
 
         internal Cell(Transform parent, int width, int height, int numberWidth, Action<int> select, Action<int> quick)
         {
-            background = Paint(parent, 0, 0, width, height - 2, Color.white, "Row");
+            background = Paint(parent, 0, 0, width, height - 2, Color.white, "Row", true);
             RectTransform rect = background.rectTransform;
             button = rect.gameObject.AddComponent<RowButton>();
             button.targetGraphic = background;

@@ -72,7 +72,7 @@ internal sealed class ShrineGrid
         scroll.inertia = false;
         scroll.movementType = ScrollRect.MovementType.Clamped;
         scroll.scrollSensitivity = pitch;
-        RectTransform viewport = Paint(root, 0, 0, Width, Height, Color.clear, "Viewport").rectTransform;
+        RectTransform viewport = Paint(root, 0, 0, Width, Height, Color.clear, "Viewport", true).rectTransform;
         viewport.gameObject.AddComponent<RectMask2D>();
         // A press on the viewport outside any slot is reported with index -1.
         viewport.gameObject.AddComponent<ShrineGridPointer>().Press = e => { if (!locked) press(-1, e); };
@@ -187,7 +187,7 @@ internal sealed class ShrineGrid
         {
             this.owner = owner;
             // A 78 px square on an 80 px pitch leaves a 2 px gap; Place shifts it by 1 px.
-            back = Paint(parent, 0, 0, 78, 78, Color.white, "Slot");
+            back = Paint(parent, 0, 0, 78, 78, Color.white, "Slot", true);
             Button button = skin ? skin.m_button : null;
             Image frame = button ? button.image : null;
             if (frame && frame.sprite)

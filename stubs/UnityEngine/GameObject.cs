@@ -75,6 +75,8 @@ namespace UnityEngine
                 return Attach(rect);
             }
             if (type == typeof(Transform)) return transformRef;
+            // A canvas requires a RectTransform, which the engine adds along with it.
+            if (type == typeof(Canvas) && !(transformRef is RectTransform)) AddComponent(typeof(RectTransform));
             var c = (Component)Activator.CreateInstance(type, true);
             Attach(c);
             World.Added(c);

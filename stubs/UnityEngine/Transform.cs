@@ -142,9 +142,11 @@ namespace UnityEngine
         }
 
         // This transform and its descendants, depth first; inactive branches skipped unless asked.
+        // Activity counts from this object down, so a prefab kept under the host's inactive prefab
+        // root is searched as the engine searches a prefab asset.
         internal IEnumerable<Transform> Walk(bool includeInactive)
         {
-            if (!includeInactive && !gameObject.activeInHierarchy) yield break;
+            if (!includeInactive && !gameObject.activeSelf) yield break;
             var stack = new Stack<Transform>();
             stack.Push(this);
             while (stack.Count > 0)

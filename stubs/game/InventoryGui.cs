@@ -461,7 +461,7 @@ public class InventoryGui : MonoBehaviour
         var choice = m_selectedRecipe;
         foreach (var listed in m_availableRecipes)
             if (listed.Element) listed.Element.GetComponent<Image>().color = listed == choice ? new Color(.6f, .45f, .2f, 1f) : new Color(.3f, .2f, .1f, .9f);
-        foreach (var row in m_recipeRequirementList) row.SetActive(false);
+        int rows = 0;
         if (choice == null)
         {
             m_recipeName.text = "";
@@ -482,9 +482,12 @@ public class InventoryGui : MonoBehaviour
                 row.SetActive(true);
                 SetupRequirement(row.transform, requirement, player, true, quality);
             }
+            rows = index;
             bool can = player.NoCostCheat() || player.HaveRequirements(choice.Recipe, false, quality, 1);
             m_craftButton.interactable = can && m_craftTimer < 0f && (choice.Upgrade == null || player.GetInventory().ContainsItem(choice.Upgrade));
         }
+        // Only rows left unused are hidden, so a hovered row keeps its tooltip from frame to frame.
+        for (int i = rows; i < m_recipeRequirementList.Length; i++) m_recipeRequirementList[i].SetActive(false);
         if (m_craftTimer < 0f)
         {
             m_craftProgress.text = "";

@@ -3,8 +3,9 @@
 // during the first frame after it was pressed, as up during the first frame after its release, and as
 // held in between; named buttons are held or not.
 // Host-only additions (the engine's input devices feed the real one): PressKey, ReleaseKey,
-// PressMouse, ReleaseMouse, SetButton, SetTouchActive, SetExclusiveGamepad and the pointerPosition
-// setter. The host moves the UI pointer (EngineHost.Pointer*) alongside.
+// PressMouse, ReleaseMouse, SetButton, SetTouchActive, SetExclusiveGamepad, the pointerPosition
+// setter and Reset (the devices' state starts over with the engine's clock). The host moves the UI
+// pointer (EngineHost.Pointer*) alongside.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -54,6 +55,14 @@ public static class ZInput
     {
         if (down) buttons.Add(name);
         else buttons.Remove(name);
+    }
+
+    /// <summary>Host-only: lets go of everything, for a new start of the engine (its frame count restarts).</summary>
+    public static void Reset()
+    {
+        held.Clear(); downFrame.Clear(); upFrame.Clear(); buttons.Clear();
+        touch = exclusiveGamepad = false;
+        pointerPosition = Vector2.zero;
     }
 
     public static void SetTouchActive(bool active) => touch = active;
