@@ -107,26 +107,24 @@ namespace RunicStorage.Example
         void DoTag(string[] a)
         {
             var item = Me.GetInventory().GetItemAt(int.Parse(a[0]), int.Parse(a[1])) ?? throw new ArgumentException("No bag item at " + a[0] + " " + a[1]);
-            var random = new System.Random(int.Parse(a[2]));
+            int length = int.Parse(a[2]);
+            var random = new System.Random(length);
             const string letters = "abcdefghijklmnopqrstuvwxyzABCDEFGHIJKLMNOPQRSTUVWXYZ0123456789";
             // Random words of six letters and a letter four times: text that compresses only a little.
             var text = new System.Text.StringBuilder();
-            while (text.Length < int.Parse(a[2]))
+            while (text.Length < length)
             {
                 for (int i = 0; i < 6; i++) text.Append(letters[random.Next(letters.Length)]);
                 text.Append(letters[random.Next(letters.Length)], 4);
             }
-            item.m_customData["Inscription"] = text.ToString(0, int.Parse(a[2]));
+            item.m_customData["Inscription"] = text.ToString(0, length);
         }
 
         void DoStop(string[] a)
         {
-            var link = host.Link ?? throw new InvalidOperationException("Not a joined game.");
-            var stage = a[0] == "save" ? Stop.Stage.Save : a[0] == "lost" ? Stop.Stage.Lost : a[0] == "applied" ? Stop.Stage.Applied
-                : throw new ArgumentException("No stage " + a[0]);
-            var watch = new GameObject("Stop").AddComponent<Stop>();
-            watch.When = stage;
-            watch.Link = link;
+            var watch = new GameObject("TransferStop").AddComponent<TransferStop>();
+            watch.When = Enum.Parse<TransferStop.Stage>(a[0], true);
+            watch.Link = host.Link ?? throw new InvalidOperationException("Not a joined game.");
             watch.Output = output;
         }
 
@@ -147,7 +145,7 @@ namespace RunicStorage.Example
     /// and the transfer sent): at once (before the save, as a game that crashes), or by cutting the
     /// connection once the transfer was lost on its way out or the host's answer on its way back.
     /// </summary>
-    public sealed class Stop : MonoBehaviour
+    public sealed class TransferStop : MonoBehaviour
     {
         public enum Stage { Save, Lost, Applied }
 
