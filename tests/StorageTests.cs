@@ -260,5 +260,32 @@ namespace RunicStorage.Tests
             Assert.DoesNotContain("Stone", Bag(play));
             Assert.Contains("20/50", Dialog(play));
         }
+
+        [Fact]
+        public void ArrowKeysMoveTheModuleSelectionAndThePreviewFollows()
+        {
+            using var play = Linked();
+            // A second shrine stays empty while the first takes the Stone, so each preview tells them apart.
+            play.Run("place shrine2 RS_StorageModule -2 0 0", "wait 30", "use shrine2", "wait 5", "use lectern", "wait 20", "slot 0 0 ctrl", "wait 10", "click Tab1", "wait 2");
+            string Occupied(string key) => play.Run("key " + key, "wait 2", "print dialog").Split('\n').Single(l => l.Contains("occupied"));
+            var first = Occupied("Home");
+            Assert.NotEqual(first, Occupied("DownArrow"));
+            Assert.Equal(first, Occupied("UpArrow"));
+        }
+
+        [Fact]
+        public void ACoreTakesThirtyTwoShrinesAndRefusesAnother()
+        {
+            using var play = new Play();
+            play.Run("give Stone 20", "give Bronze 210", "give SurtlingCore 70", "wait 30", "place forge forge 2 0 0", "place core RS_RuneCore 0 0 3", "wait 30", "use core");
+            // 33 shrines in three rows of 11 within the forge's build range, each placed and used from 2 units in front.
+            for (var i = 0; i < 33; i++) play.Run($"move {i % 11 * 2 - 10} 0 {i / 11 * 2 + 4}", $"place s{i} RS_StorageModule {i % 11 * 2 - 10} 0 {i / 11 * 2 + 6}");
+            play.Run("wait 30");
+            for (var i = 0; i < 33; i++) play.Run($"move {i % 11 * 2 - 10} 0 {i / 11 * 2 + 4}", $"use s{i}", "wait 5");
+            var messages = play.Run("print messages");
+            Assert.Equal(32, messages.Split("message: Linked").Length - 1);
+            Assert.Contains("message: No room for another shrine.", messages);
+            Assert.Equal("", Node(play, "s32").CoreId);
+        }
     }
 }
