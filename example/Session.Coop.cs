@@ -168,9 +168,9 @@ namespace RunicStorage.Example
                     Environment.Exit(0);
                 }
                 if (When == Stage.Lost) Link.LoseSent = true;
-                else Link.HoldReceived = true;
+                else Link.LoseReceived = true;
             }
-            if (Link.Lost > 0 || Link.Held > 0)
+            if (Link.LostSent > 0 || Link.LostReceived > 0)
             {
                 Link.Close();
                 Destroy(gameObject);
@@ -180,7 +180,7 @@ namespace RunicStorage.Example
 
     /// <summary>
     /// A joined game's connection to its host (the host's part: the game hands ZNet a socket). It counts
-    /// the storage channel's fragments each way and can lose what goes out or hold back what comes in,
+    /// the storage channel's fragments each way and can lose what goes out or what comes in,
     /// as a failing network does.
     /// </summary>
     public sealed class ServerLink : ISocket
@@ -190,8 +190,8 @@ namespace RunicStorage.Example
         readonly ISocket socket;
         /// <summary>Storage fragments sent and received: (whole message size, size on the wire, offset).</summary>
         public readonly List<(int Size, int Wire, int Offset)> Sent = new List<(int, int, int)>(), Received = new List<(int, int, int)>();
-        public bool LoseSent, HoldReceived;
-        public int Lost, Held;
+        public bool LoseSent, LoseReceived;
+        public int LostSent, LostReceived;
 
         public ServerLink(ISocket socket) => this.socket = socket;
 
@@ -209,7 +209,7 @@ namespace RunicStorage.Example
         public void Send(ZPackage pkg)
         {
             var fragment = Fragment(pkg, ToHost);
-            if (fragment != null && LoseSent) { Lost++; return; }
+            if (fragment != null && LoseSent) { LostSent++; return; }
             if (fragment != null) Sent.Add(fragment.Value);
             socket.Send(pkg);
         }
@@ -219,7 +219,7 @@ namespace RunicStorage.Example
             for (var pkg = socket.Recv(); pkg != null; pkg = socket.Recv())
             {
                 var fragment = Fragment(pkg, ToPlayer);
-                if (fragment != null && HoldReceived) { Held++; continue; }
+                if (fragment != null && LoseReceived) { LostReceived++; continue; }
                 if (fragment != null) Received.Add(fragment.Value);
                 return pkg;
             }

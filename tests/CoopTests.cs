@@ -87,9 +87,10 @@ namespace RunicStorage.Tests
             {
                 foreach (var (_, process, _) in games)
                 {
-                    if (!process.HasExited) process.Kill();
+                    if (!process.HasExited) { process.Kill(); process.WaitForExit(); }
                     process.Dispose();
                 }
+                Directory.Delete(Root, true);
             }
         }
 

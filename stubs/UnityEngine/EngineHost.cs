@@ -45,7 +45,6 @@ namespace UnityEngine
             World.FlushDestroys();
         }
 
-        public static void RunFrames(int count) { for (int i = 0; i < count; i++) RunFrame(); }
 
         /// <summary>Destroys every object at once and resets time and frame count to zero.</summary>
         public static void Reset()

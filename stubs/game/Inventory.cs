@@ -36,7 +36,6 @@ public class Inventory
     public bool ContainsItem(ItemDrop.ItemData item) => m_inventory.Contains(item);
     public ItemDrop.ItemData GetItemAt(int x, int y) => m_inventory.FirstOrDefault(i => i.m_gridPos.x == x && i.m_gridPos.y == y);
     public int GetEmptySlots() => m_width * m_height - m_inventory.Count(i => Inside(i.m_gridPos.x, i.m_gridPos.y));
-    public bool HaveEmptySlot() => GetEmptySlots() > 0;
 
     bool Inside(int x, int y) => x >= 0 && y >= 0 && x < m_width && y < m_height;
 
