@@ -22,7 +22,7 @@ namespace RunicStorage.Example
         public string Folder = Path.Combine(Path.GetTempPath(), "runic-example");
         public string World = "Runenhain";
         public string Character = "Astrid";
-        /// <summary>0 for a local world; with Join set, the host's port; as host, the port to listen on (-1: none).</summary>
+        /// <summary>As host, the port to listen on (0: any free one, -1: none, a local world); with Join set, the host's port.</summary>
         public int Port = -1;
         public string Join;
         public bool Dedicated;
@@ -44,7 +44,7 @@ namespace RunicStorage.Example
         GameObject prefabs, main;
         static Host current;
 
-        /// <summary>Item prefab name, shared name, type, stack size.</summary>
+        /// <summary>Item prefabs: name (also the shared name), type, stack size.</summary>
         static readonly (string Name, ItemDrop.ItemData.ItemType Type, int Stack)[] Items = {
             ("Wood", ItemDrop.ItemData.ItemType.Material, 50), ("Stone", ItemDrop.ItemData.ItemType.Material, 50),
             ("FineWood", ItemDrop.ItemData.ItemType.Material, 50), ("Resin", ItemDrop.ItemData.ItemType.Material, 50),
