@@ -28,7 +28,6 @@ namespace RunicStorage.Example
         public bool Dedicated;
         /// <summary>The host is listed on the game's community server list.</summary>
         public bool Public;
-        public bool Graphics;
         /// <summary>Writes each log line to the console as it comes.</summary>
         public bool Echo;
     }
@@ -71,7 +70,8 @@ namespace RunicStorage.Example
             Directory.CreateDirectory(o.Folder);
             Utils.SaveDataPath = Path.Combine(o.Folder, "save");
             Paths.ConfigPath = Path.Combine(o.Folder, "config");
-            SystemInfo.graphicsDeviceType = o.Graphics ? UnityEngine.Rendering.GraphicsDeviceType.Vulkan : UnityEngine.Rendering.GraphicsDeviceType.Null;
+            // A game with its own player has a graphics device; a dedicated server runs headless.
+            SystemInfo.graphicsDeviceType = o.Dedicated ? UnityEngine.Rendering.GraphicsDeviceType.Null : UnityEngine.Rendering.GraphicsDeviceType.Vulkan;
             BepInEx.Logging.Logger.LineLogged += Record;
             EngineHost.Log = (level, text) => Record("[" + level + "] " + text);
             // BepInEx loads the plug-in at the game's start, before any world exists.

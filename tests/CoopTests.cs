@@ -33,7 +33,7 @@ namespace RunicStorage.Tests
                 var dll = typeof(RunicStorage.Example.Host).Assembly.Location;
                 var start = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
                     { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
-                foreach (var arg in new[] { dll, file, "--folder", Folder(folder), "--graphics" }.Concat(args)) start.ArgumentList.Add(arg);
+                foreach (var arg in new[] { dll, file, "--folder", Folder(folder) }.Concat(args)) start.ArgumentList.Add(arg);
                 var output = new StringBuilder();
                 var process = new Process { StartInfo = start };
                 process.OutputDataReceived += (_, e) => { if (e.Data != null) lock (output) output.AppendLine(e.Data); };

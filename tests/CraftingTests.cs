@@ -34,7 +34,7 @@ namespace RunicStorage.Tests
         [Fact]
         public void RecipeFromStorageAloneShowsCraftableWithBothCountsInItsTooltip()
         {
-            using var play = Stocked(new Play(graphics: true));
+            using var play = Stocked(new Play());
             var text = Craft(play, "crafting", "tooltip 0", "tooltip 1");
             Assert.Contains("recipe: Bronze\n", text.Replace("\r", ""));
             Assert.Contains("requires: Copper 10/2", text);
@@ -46,7 +46,7 @@ namespace RunicStorage.Tests
         [Fact]
         public void CraftingPaysFromTheBackpackFirstThenTheShrinesAndDeliversToTheBag()
         {
-            using var play = Stocked(new Play(graphics: true));
+            using var play = Stocked(new Play());
             var text = Craft(play, "give Copper 1", "craft", "tooltip 0", "tooltip 1", "print bag", "print messages");
             Assert.Contains("message: $msg_crafted Bronze", text);
             Assert.Contains("bag 1,0: Bronze x29", text);
@@ -58,7 +58,7 @@ namespace RunicStorage.Tests
         [Fact]
         public void ProductThatDoesNotFitSpendsNothing()
         {
-            using var play = Stocked(new Play(graphics: true));
+            using var play = Stocked(new Play());
             // Bronze tops up to a full stack and Wood fills the 28 free cells.
             var text = Craft(play, "give Bronze 22", "give Wood 1400", "craft", "tooltip 0", "print bag", "print messages");
             Assert.Contains("message: Not enough inventory space.", text);
@@ -71,7 +71,7 @@ namespace RunicStorage.Tests
         [Fact]
         public void RecipeTheBackpackCoversCraftsNativelyWithoutStorage()
         {
-            using var play = Stocked(new Play(graphics: true));
+            using var play = Stocked(new Play());
             // A storage payment could not be saved now; a native craft needs no save.
             SaveSystem.SetSessionFlag(SaveSystemSessionFlags.CloudRelatedError, true);
             try
@@ -88,7 +88,7 @@ namespace RunicStorage.Tests
         [Fact]
         public void FailedPaymentAtAnUpgraderLeavesTheItemAsItWas()
         {
-            using var play = Stocked(new Play(graphics: true), "Resin 10");
+            using var play = Stocked(new Play(), "Resin 10");
             play.Run("give Club 1");
             var club = play.Host.Player.GetInventory().GetAllItems().Single(i => i.m_shared.m_name == "Club");
             club.m_durability = 10f;
@@ -108,7 +108,7 @@ namespace RunicStorage.Tests
         [Fact]
         public void CraftingStaysNativeWhenSwitchedOffOrAnotherPluginCraftsFromStorage()
         {
-            using (var play = Stocked(new Play(graphics: true)))
+            using (var play = Stocked(new Play()))
             {
                 ((BaseUnityPlugin)Chainloader.PluginInfos[RunicPlugin.Guid].Instance).Config.Bind("Crafting", "FromStorage", true).Value = false;
                 var text = Craft(play, "crafting", "tooltip 0");
@@ -118,7 +118,7 @@ namespace RunicStorage.Tests
             }
             try
             {
-                using var play = new Play(graphics: true);
+                using var play = new Play();
                 Chainloader.Load(typeof(CraftFromContainersPlugin));
                 var text = Craft(Stocked(play), "crafting", "tooltip 0");
                 Assert.Contains(play.Host.Log, l => l.Contains("Station crafting from storage disabled: aedenthorn.CraftFromContainers"));

@@ -14,10 +14,10 @@ namespace RunicStorage.Tests
         public readonly Session Session;
         readonly StringWriter output = new StringWriter();
 
-        public Play(bool graphics = false)
+        public Play()
         {
             var folder = Path.Combine(Path.GetTempPath(), "runic-tests", Guid.NewGuid().ToString("N"));
-            Host = Host.Start(new HostOptions { Folder = folder, Graphics = graphics });
+            Host = Host.Start(new HostOptions { Folder = folder });
             Session = new Session(Host, output);
         }
 

@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Linq;
 using HarmonyLib;
@@ -18,6 +19,20 @@ namespace RunicStorage.Tests
             Assert.Equal("FineWood:10,Bronze:2,SurtlingCore:1", Costs("RS_RuneTerminal"));
             Assert.Equal("Bronze:6,SurtlingCore:2", Costs("RS_StorageModule"));
             Assert.Equal("$piece_forge", table.m_pieces.Single(p => p.name == "RS_RuneCore").GetComponent<Piece>().m_craftingStation.m_name);
+        }
+
+        [Fact]
+        public void ThePlainStartPlaysTheSampleSessionToTheEndWithTheDialog()
+        {
+            var folder = Path.Combine(Path.GetTempPath(), "runic-tests", Guid.NewGuid().ToString("N"));
+            var output = new StringWriter();
+            var console = System.Console.Out;
+            System.Console.SetOut(output);
+            try { Assert.Equal(0, RunicStorage.Example.Program.Main(new[] { "--folder", folder })); }
+            finally { System.Console.SetOut(console); }
+            Assert.Contains("Rune shrine · Tier 1", output.ToString());
+            Assert.Contains("dialog Label: 1 / 32 slots", output.ToString());
+            Assert.Contains("bag 5,3: Stone x20", output.ToString());
         }
 
         [Fact]
@@ -78,7 +93,7 @@ namespace RunicStorage.Tests
         [Fact]
         public void RuneEffectsBuildTheirMeshesWithAGraphicsDevice()
         {
-            using var play = new Play(graphics: true);
+            using var play = new Play();
             play.Built().Run("wait 2");
             var meshes = UnityEngine.Resources.FindObjectsOfTypeAll<UnityEngine.MeshFilter>()
                 .Where(f => f.gameObject.name == "RS_Runes" && f.gameObject.activeInHierarchy).ToList();

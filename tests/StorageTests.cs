@@ -9,9 +9,9 @@ namespace RunicStorage.Tests
     public class StorageTests
     {
         /// <summary>A built world (bag: Stone 20 at 0,0, Bronze 28, SurtlingCore 14, FineWood 10) with lectern and shrine linked.</summary>
-        static Play Linked(bool graphics = true)
+        static Play Linked()
         {
-            var play = new Play(graphics).Built();
+            var play = new Play().Built();
             play.Run("use lectern", "use shrine", "wait 5");
             return play;
         }
@@ -42,7 +42,7 @@ namespace RunicStorage.Tests
         [Fact]
         public void UnlinkingFreesALecternAndAnEmptyShrine()
         {
-            using var play = Linked(false);
+            using var play = Linked();
             play.Run("print messages", "altuse shrine", "wait 5", "altuse lectern", "wait 5");
             Assert.Equal(2, play.Run("print messages").Split("message: Unlinked").Length - 1);
             Assert.Equal("", Node(play, "lectern").CoreId);
