@@ -22,6 +22,8 @@ namespace RunicStorage.Example
         public string Folder = Path.Combine(Path.GetTempPath(), "runic-example");
         public string World = "Runenhain";
         public string Character = "Astrid";
+        /// <summary>The game's language setting, read before the plug-in loads.</summary>
+        public string Language = "English";
         /// <summary>As host, the port to listen on (0: any free one, -1: none, a local world); with Join set, the host's port.</summary>
         public int Port = -1;
         public string Join;
@@ -72,6 +74,7 @@ namespace RunicStorage.Example
             Paths.ConfigPath = Path.Combine(o.Folder, "config");
             // A game with its own player has a graphics device; a dedicated server runs headless.
             SystemInfo.graphicsDeviceType = o.Dedicated ? UnityEngine.Rendering.GraphicsDeviceType.Null : UnityEngine.Rendering.GraphicsDeviceType.Vulkan;
+            Localization.instance.SetLanguage(o.Language);
             BepInEx.Logging.Logger.LineLogged += Record;
             EngineHost.Log = (level, text) => Record("[" + level + "] " + text);
             // BepInEx loads the plug-in at the game's start, before any world exists.

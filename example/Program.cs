@@ -1,6 +1,6 @@
 /*
  * The start: `RunicStorage.Example [session-file] [--folder DIR] [--host PORT | --join ADDRESS:PORT]
- * [--dedicated] [--public] [--character NAME]`. Starts the stand-in game with the plug-in loaded
+ * [--dedicated] [--public] [--character NAME] [--language NAME]`. Starts the stand-in game with the plug-in loaded
  * and plays the session file (sample.session by default), printing what it asks to print.
  */
 using System;
@@ -25,6 +25,7 @@ namespace RunicStorage.Example
                     case "--dedicated": options.Dedicated = true; break;
                     case "--public": options.Public = true; break;
                     case "--character": options.Character = args[++i]; break;
+                    case "--language": options.Language = args[++i]; break;
                     default: file = args[i]; break;
                 }
             var host = Host.Start(options);

@@ -21,18 +21,35 @@ namespace RunicStorage.Tests
             Assert.Equal("$piece_forge", table.m_pieces.Single(p => p.name == "RS_RuneCore").GetComponent<Piece>().m_craftingStation.m_name);
         }
 
-        [Fact]
-        public void ThePlainStartPlaysTheSampleSessionToTheEndWithTheDialog()
+        /// <summary>Runs the example's start with these options in a fresh folder and returns what it printed.</summary>
+        static string Start(params string[] options)
         {
             var folder = Path.Combine(Path.GetTempPath(), "runic-tests", Guid.NewGuid().ToString("N"));
             var output = new StringWriter();
             var console = System.Console.Out;
             System.Console.SetOut(output);
-            try { Assert.Equal(0, RunicStorage.Example.Program.Main(new[] { "--folder", folder })); }
+            try { Assert.Equal(0, RunicStorage.Example.Program.Main(new[] { "--folder", folder }.Concat(options).ToArray())); }
             finally { System.Console.SetOut(console); }
-            Assert.Contains("Rune shrine · Tier 1", output.ToString());
-            Assert.Contains("dialog Label: 1 / 32 slots", output.ToString());
-            Assert.Contains("bag 5,3: Stone x20", output.ToString());
+            return output.ToString();
+        }
+
+        [Fact]
+        public void ThePlainStartPlaysTheSampleSessionToTheEndWithTheDialog()
+        {
+            var output = Start();
+            Assert.Contains("Rune shrine · Tier 1", output);
+            Assert.Contains("dialog Label: 1 / 32 slots", output);
+            Assert.Contains("bag 5,3: Stone x20", output);
+        }
+
+        [Fact]
+        public void TheGamesLanguageSettingShowsTheGermanTextsAndEnglishStaysTheDefault()
+        {
+            var output = Start("--language", "German");
+            foreach (var text in new[] { "Runenkern", "Auswählen", "message: Runenkern ausgewählt", "dialog Label: 1 / 32 Plätze" })
+                Assert.Contains(text, output);
+            using var play = new Play();
+            Assert.Contains("message: Runic core selected", play.Built().Run("print messages"));
         }
 
         [Fact]
