@@ -152,7 +152,8 @@ internal sealed class ScrollingRows
             number.text = value;
             number.color = valueColor ?? Bone;
             SetSprite(icon, sprite);
-            if (tooltipStack == exact && tooltipNote == hint) return;
+            // With the same stack and note only the tooltip's title follows the new caption.
+            if (tooltipStack == exact && tooltipNote == hint) { Hint(background, caption, overStar ? starTip : rowTip); return; }
             tooltipNote = hint;
             tooltipStack = exact;
             // Tooltips are only rebuilt when the shown stack or note changes.
