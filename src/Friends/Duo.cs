@@ -101,7 +101,7 @@ namespace RunicStorage.Friends
             /// are ignored.
             /// </summary>
             internal System.Guid Token;
-            internal System.Guid Id;
+            internal System.Guid CoreId;
             /// <summary>
             /// Id of the pending terminal action. Submit uses it as the new book version, so the
             /// host can tell whether the turn ended in a commit.
@@ -370,11 +370,11 @@ namespace RunicStorage.Friends
                 // Only messages above 4096 bytes are deflated, and the result is used only if it
                 // is smaller.
                 if(size>4096)
-                    using(var out0=new MemoryStream())
+                    using(var compressed=new MemoryStream())
                     {
-                        using(var deflate=new DeflateStream(out0,CompressionLevel.Fastest,true))
+                        using(var deflate=new DeflateStream(compressed,CompressionLevel.Fastest,true))
                             deflate.Write(raw,0,size);
-                        if(out0.Length<size)raw=out0.ToArray();
+                        if(compressed.Length<size)raw=compressed.ToArray();
                     }
                 // A 50,000-byte body that does not compress becomes three fragments at offsets 0,
                 // 24576 and 49152, carrying 24576, 24576 and 848 bytes.
@@ -921,7 +921,7 @@ namespace RunicStorage.Friends
             {if(receipt.Version!=view.Version&&receipt.Previous!=view.Version)throw new IOException("Unsettled item transfer.");file.Forget(Me.GetPlayerID(),receipt.Version);}
             // Gives 16 s to load, the first ping after 2 s and 20 s before the host is considered
             // silent.
-            grant=new Grant{Token=token,Id=core,Core=askedCore,Desk=askedDesk,Use=askedUse,View=view,Range=range,Until=Now+16,Ping=Now+2,Keep=Now+20,Keys=view.Shelves.Keys.OrderBy(id=>id).ToArray()};
+            grant=new Grant{Token=token,CoreId=core,Core=askedCore,Desk=askedDesk,Use=askedUse,View=view,Range=range,Until=Now+16,Ping=Now+2,Keep=Now+20,Keys=view.Shelves.Keys.OrderBy(id=>id).ToArray()};
             pendingOpen=System.Guid.Empty;retryRequest=null;askedCore=askedDesk=null;
         }
         /// <summary>
@@ -1004,10 +1004,10 @@ namespace RunicStorage.Friends
             // Terminal writes use the granted request id as the new version, so the host can match
             // it to the turn.
             var id=grant.Use==Use.Terminal?grant.Request:System.Guid.NewGuid();
-            // candidate becomes the full next book; claimed starts from the same book and keeps
-            // only the changed shelves as the receipt.
-            var candidate=grant.View.Next(id,Me.GetPlayerID(),dirty.Length);var claimed=grant.View.Next(id,Me.GetPlayerID(),dirty.Length);
-            claimed.Shelves.Clear();
+            // candidate becomes the full next book; receipt starts from the same book and keeps
+            // only the changed shelves.
+            var candidate=grant.View.Next(id,Me.GetPlayerID(),dirty.Length);var receipt=grant.View.Next(id,Me.GetPlayerID(),dirty.Length);
+            receipt.Shelves.Clear();
             foreach(var piece in dirty)
             {
                 if(!Holds(piece)||piece.Checkpoint.Changed())return false;
@@ -1015,13 +1015,13 @@ namespace RunicStorage.Friends
                 // Each changed shelf must be exactly one revision ahead: a shelf at revision 7 in
                 // the view must now be at 8.
                 if(!candidate.Shelves.TryGetValue(key,out before)||piece.State.Revision!=before.Revision+1)return false;
-                candidate.Shelves[key]=piece.State;claimed.Shelves.Add(key,piece.State);
+                candidate.Shelves[key]=piece.State;receipt.Shelves.Add(key,piece.State);
             }
             var request=Message(Op.Push,grant.Token);
-            request.Write(Key(grant.Id));request.Write(point);
+            request.Write(Key(grant.CoreId));request.Write(point);
             // Remember stores the receipt for this character and returns its encoded bytes for the
             // Push.
-            request.Write(new BookFile(folder,world,grant.Id).Remember(claimed));
+            request.Write(new BookFile(folder,world,grant.CoreId).Remember(receipt));
             // The stamp is set before the profile save, so the saved character carries the new
             // version.
             Me.m_customData[StampKey(core.Id)]=Key(id);
@@ -1042,15 +1042,15 @@ namespace RunicStorage.Friends
                 throw new IOException("Active character or storage provider changed.");
             // The game's save timer is restored after the forced save, so the normal autosave
             // schedule is not shifted.
-            var retrySave=game.m_saveTimer;
+            var saveTimer=game.m_saveTimer;
             try{game.SavePlayerProfile(false,false);}
-            finally{if(game&&game==Game.instance)game.m_saveTimer=retrySave;}
+            finally{if(game&&game==Game.instance)game.m_saveTimer=saveTimer;}
             if(!target.Matches(profile.m_fileSource,profile.GetFilename(),profile.GetPlayerID()))
                 throw new IOException("Character storage changed during save.");
             // The profile is read back from its file rather than trusted from memory.
             var saved=new PlayerProfile(target.Filename,target.Provider);
             var field=AccessTools.Field(typeof(PlayerProfile),"m_playerData");
-            if(!saved.Load()||LocalStamp(Key(current.Id))!=current.Next.Version
+            if(!saved.Load()||LocalStamp(Key(current.CoreId))!=current.Next.Version
                 ||!target.Confirms(saved.m_fileSource,saved.GetFilename(),saved.GetPlayerID(),current.Next.Version,
                     field.GetValue(saved) as byte[],field.GetValue(profile) as byte[]))
                 throw new IOException("Saved character did not confirm the transfer marker.");
@@ -1127,7 +1127,7 @@ namespace RunicStorage.Friends
             var version=GuidFrom(p);End(p);if(version==current.View.Version)return;
             if(current.Next==null||current.Next.Version!=version)throw new IOException("Unexpected order confirmation.");
             // The receipt is deleted only now, after the host has saved the book.
-            new BookFile(folder,world,current.Id).Forget(current.Next.Player,version);
+            new BookFile(folder,world,current.CoreId).Forget(current.Next.Player,version);
             current.View=current.Next;current.Next=null;
             if(current.Use==Use.Terminal)Settle(current);
             var effect=current.Confirmed;current.Confirmed=null;
@@ -1238,12 +1238,12 @@ namespace RunicStorage.Friends
             if(current.Outgoing!=null)FlushTransfer(current);
             // A yielding station hands over once idle and the core's native crafting is no longer
             // running.
-            if(current.Yielding&&!current.Busy&&!RunicStorage.Integration.NativeCrafting.Running(Key(current.Id)))
+            if(current.Yielding&&!current.Busy&&!RunicStorage.Integration.NativeCrafting.Running(Key(current.CoreId)))
             {current.Closing=true;stationBackoff=Now+5;}
             if(current.Closing&&current.Next==null){Release();return;}
             if(Now>current.Ping&&current.Next==null)
             {
-                var ping=Message(Op.Alive,current.Token);ping.Write(Key(current.Id));localClient.Send(ping);
+                var ping=Message(Op.Alive,current.Token);ping.Write(Key(current.CoreId));localClient.Send(ping);
                 current.Ping=Now+2;
             }
             if(!current.Loaded){LoadGrant(current);return;}
@@ -1274,7 +1274,7 @@ namespace RunicStorage.Friends
                 RefreshCrafting();
             // Holds off automatic station requests for 0.6 s so a released lease is not reopened
             // at once.
-            SendRelease(current.Token,current.Id,current.View.Version);nextDemand=Now+.6f;
+            SendRelease(current.Token,current.CoreId,current.View.Version);nextDemand=Now+.6f;
         }
         /// <summary>
         /// Accepts a turn only for the current request and an unchanged view; any other permit is
@@ -1288,7 +1288,7 @@ namespace RunicStorage.Friends
         }
         static void Viewed(Grant g)
         {
-            var m=Message(Op.Viewed,g.Token);m.Write(Key(g.Id));m.Write(Key(g.View.Version));localClient.Send(m);
+            var m=Message(Op.Viewed,g.Token);m.Write(Key(g.CoreId));m.Write(Key(g.View.Version));localClient.Send(m);
         }
         /// <summary>
         /// Carries LastSettled, so a host that missed the Settled message can complete that turn
@@ -1296,11 +1296,11 @@ namespace RunicStorage.Friends
         /// </summary>
         static void RequestTurnForAction(Grant g)
         {
-            var m=Message(Op.RequestWrite,g.Token);m.Write(Key(g.Id));m.Write(Key(g.Request));m.Write(g.Serial);m.Write(Key(g.View.Version));m.Write(Key(g.LastSettled));localClient.Send(m);
+            var m=Message(Op.RequestWrite,g.Token);m.Write(Key(g.CoreId));m.Write(Key(g.Request));m.Write(g.Serial);m.Write(Key(g.View.Version));m.Write(Key(g.LastSettled));localClient.Send(m);
         }
-        static void SendReceipt(Grant g)
+        static void SendSettled(Grant g)
         {
-            var m=Message(Op.Settled,g.Token);m.Write(Key(g.Id));m.Write(Key(g.LastSettled));m.Write(Key(g.View.Version));localClient.Send(m);
+            var m=Message(Op.Settled,g.Token);m.Write(Key(g.CoreId));m.Write(Key(g.LastSettled));m.Write(Key(g.View.Version));localClient.Send(m);
         }
         /// <summary>
         /// Reads the Keep fields (host's view, current turn, last serial, awaiting-view flag) and
@@ -1308,19 +1308,19 @@ namespace RunicStorage.Friends
         /// </summary>
         static void CheckProgress(Grant g,ZPackage p)
         {
-            var shown=GuidFrom(p);var settled=Optional(p);var latest=p.ReadLong();var granted=p.ReadBool();End(p);
+            var shown=GuidFrom(p);var turn=Optional(p);var serial=p.ReadLong();var awaitingView=p.ReadBool();End(p);
             if(g.Next!=null||g.Closing||!g.Loaded||g.Refreshing)return;
             // A host view that differs from ours means they drifted; the lease closes.
             if(shown!=g.View.Version){g.Closing=true;Say(Info(Refusal.Closed));return;}
-            if(granted)Viewed(g);
+            if(awaitingView)Viewed(g);
             // The host still holding the turn we settled means our Settled was lost, so it is
             // resent.
-            if(settled==g.LastSettled&&settled!=System.Guid.Empty)SendReceipt(g);
+            if(turn==g.LastSettled&&turn!=System.Guid.Empty)SendSettled(g);
             if(g.Request==System.Guid.Empty)return;
-            if(latest<g.Serial){RequestTurnForAction(g);return;}
+            if(serial<g.Serial){RequestTurnForAction(g);return;}
             // A host turn for our request at our serial means the Permit was lost; it is treated
             // as received.
-            if(settled==g.Request&&latest==g.Serial)g.Permitted=true;
+            if(turn==g.Request&&serial==g.Serial)g.Permitted=true;
         }
         /// <summary>
         /// Ends a turn: the request moves to LastSettled, the host is told, and a new action may be
@@ -1329,7 +1329,7 @@ namespace RunicStorage.Friends
         static void Settle(Grant g)
         {
             if(g.Next!=null||!g.Permitted||g.Request==System.Guid.Empty)throw new InvalidDataException("Unconfirmed lectern action.");
-            g.LastSettled=g.Request;SendReceipt(g);g.Request=System.Guid.Empty;g.Permitted=false;
+            g.LastSettled=g.Request;SendSettled(g);g.Request=System.Guid.Empty;g.Permitted=false;
         }
         /// <summary>
         /// Starts a live refresh: decodes the host's delta, overlays it on the view, and checks the
@@ -1339,10 +1339,10 @@ namespace RunicStorage.Friends
         {
             if(!g.Loaded||g.Use!=Use.Terminal||g.Permitted||g.Next!=null||g.Update!=null)throw new InvalidDataException("Overlapping stock updates.");
             var committed=GuidFrom(p);
-            var delta=new BookFile(folder,world,g.Id).Decode(Block(p,HardCap),false,false);End(p);
+            var delta=new BookFile(folder,world,g.CoreId).Decode(Block(p,HardCap),false,false);End(p);
             if(!LocalReady||g.Closing){g.Closing=true;return;}
             var overlay=BookFile.Overlay(g.View,delta,committed,Me.GetPlayerID());
-            if(overlay.Stamp(Me.GetPlayerID())!=LocalStamp(Key(g.Id)))throw new InvalidDataException("Character receipt changed during refresh.");
+            if(overlay.Stamp(Me.GetPlayerID())!=LocalStamp(Key(g.CoreId)))throw new InvalidDataException("Character receipt changed during refresh.");
             g.Update=new LiveUpdate{Next=overlay,Keys=delta.Shelves.Keys.ToArray()};
         }
         /// <summary>
@@ -1535,7 +1535,7 @@ namespace RunicStorage.Friends
             // Shrines' public tier is synced to the book, taking ownership where needed.
             foreach(var pair in nodes)
             {
-                var tier=(int)book.Shelves[pair.Key].Tier;
+                var tier=book.Shelves[pair.Key].Tier;
                 if(pair.Value.GetInt(PublicTier,0)!=tier){Take(pair.Value);pair.Value.Set(PublicTier,tier);}
             }
             var lease=new Claim{Token=token,Core=core,Holder=c,Player=actor,Body=body,Anchor=anchor,Desk=desk,BodyEpoch=body.OwnerRevision,Use=use,
@@ -1600,7 +1600,7 @@ namespace RunicStorage.Friends
             lease.View=saved;
             foreach(var shelf in incoming.Shelves)
             {
-                var zdo=lease.Nodes[shelf.Key];var tier=(int)saved.Shelves[shelf.Key].Tier;
+                var zdo=lease.Nodes[shelf.Key];var tier=saved.Shelves[shelf.Key].Tier;
                 if(zdo.GetInt(PublicTier,0)!=tier){Take(zdo);zdo.Set(PublicTier,tier);}
             }
             Confirm(lease,saved.Version);
@@ -1677,7 +1677,7 @@ namespace RunicStorage.Friends
         static void ReaderCommand(Claim lease,Op op,ZPackage p)
         {
             if(lease.Use!=Use.Terminal)throw new InvalidDataException("A station cannot join a terminal queue.");
-            var token=GuidFrom(p);
+            var id=GuidFrom(p);
             if(op==Op.RequestWrite)
             {
                 var serial=p.ReadLong();var shown=GuidFrom(p);var settled=Optional(p);End(p);
@@ -1692,17 +1692,17 @@ namespace RunicStorage.Friends
                     ||lease.Yielding)throw new InvalidDataException("Overlapping lectern actions.");
                 lease.Serial=serial;
                 // The counter is checked, so overflow throws instead of wrapping the order.
-                lease.Queued=token;lease.Order=arrival=checked(arrival+1);return;
+                lease.Queued=id;lease.Order=arrival=checked(arrival+1);return;
             }
             if(op==Op.Viewed)
             {
-                End(p);if(lease.AwaitingView&&lease.View.Version==token)ConfirmView(lease);
+                End(p);if(lease.AwaitingView&&lease.View.Version==id)ConfirmView(lease);
                 return;
             }
-            // For Settled, the token is the settled action and this second id is the client's view
+            // For Settled, the id is the settled action and this second id is the client's view
             // version.
-            var settledGuess=GuidFrom(p);End(p);
-            if(token==lease.Turn)CompleteTurn(lease,token,settledGuess);
+            var version=GuidFrom(p);End(p);
+            if(id==lease.Turn)CompleteTurn(lease,id,version);
         }
         static void ConfirmView(Claim lease)
         {
@@ -1869,12 +1869,12 @@ namespace RunicStorage.Friends
         /// Links or unlinks a lectern or shrine to a core, updating the book for shrines, the link
         /// counter and the world save.
         /// </summary>
-        static Refusal Link(ZDO actor,long who,ZDO anchor,ZDO part,bool bind)
+        static Refusal Link(ZDO body,long actor,ZDO anchor,ZDO part,bool bind)
         {
             if(!PieceIs(anchor,"RS_RuneCore")||!PieceIs(part,"RS_RuneTerminal")&&!PieceIs(part,"RS_StorageModule"))return Refusal.Missing;
             var coreId=Id(IdentityOf(anchor));var nodeId=Id(IdentityOf(part));
-            if(!Near(actor.GetPosition(),part.GetPosition(),4)||!Near(anchor.GetPosition(),part.GetPosition(),Range)
-                ||!Near(anchor.GetPosition(),actor.GetPosition(),Range)||!Access(who,Area(anchor.GetPosition()),new[]{actor.GetPosition(),anchor.GetPosition(),part.GetPosition()}))return Refusal.Range;
+            if(!Near(body.GetPosition(),part.GetPosition(),4)||!Near(anchor.GetPosition(),part.GetPosition(),Range)
+                ||!Near(anchor.GetPosition(),body.GetPosition(),Range)||!Access(actor,Area(anchor.GetPosition()),new[]{body.GetPosition(),anchor.GetPosition(),part.GetPosition()}))return Refusal.Range;
             var blocking=AtCore(coreId).FirstOrDefault();
             // Any lease at the core blocks linking; a station lease is asked to yield.
             if(blocking!=null)return RequestTurn(blocking);
@@ -1890,11 +1890,11 @@ namespace RunicStorage.Friends
             var book=file.Current();
             if(PieceIs(part,"RS_StorageModule"))
             {
-                var updated=book.Next(System.Guid.NewGuid(),who,0);
+                var updated=book.Next(System.Guid.NewGuid(),actor,0);
                 if(bind)
                 {
                     // A core holds at most 32 shrines.
-                    if(updated.Shelves.Count>=32)return Refusal.Full;
+                    if(updated.Shelves.Count>=BookFile.MaxModules)return Refusal.Full;
                     if(updated.Shelves.ContainsKey(nodeId))return Refusal.Unresolved;
                     file.Attach(updated,nodeId,part.GetInt(PublicTier,1));
                 }
@@ -1904,11 +1904,11 @@ namespace RunicStorage.Friends
                     if(!updated.Shelves.TryGetValue(nodeId,out shelf))return Refusal.Unresolved;
                     // Unlinking needs every page empty.
                     if(Enumerable.Range(0,shelf.Count).Any(index=>shelf.ReadPage(index)!=null))return Refusal.NotEmpty;
-                    part.Set(PublicTier,(int)shelf.Tier);
+                    part.Set(PublicTier,shelf.Tier);
                     updated.Shelves.Remove(nodeId);file.Detach(updated,nodeId);
                 }
-                file.Finish(updated.Version,who,true);
-                if(bind)part.Set(PublicTier,(int)updated.Shelves[nodeId].Tier);
+                file.Finish(updated.Version,actor,true);
+                if(bind)part.Set(PublicTier,updated.Shelves[nodeId].Tier);
             }
             // The link counter never drops below zero.
             part.Set(Binding,bind?Key(coreId):"");anchor.Set(Links,Math.Max(0,anchor.GetInt(Links)+(bind?1:-1)));
@@ -1916,8 +1916,8 @@ namespace RunicStorage.Friends
             {
                 // Unlinked pieces go to the acting player's owner, and the core too once no links
                 // remain.
-                part.SetOwner(actor.GetOwner());
-                if(anchor.GetInt(Links)==0)anchor.SetOwner(actor.GetOwner());
+                part.SetOwner(body.GetOwner());
+                if(anchor.GetInt(Links)==0)anchor.SetOwner(body.GetOwner());
             }
             if(!network.IsSaving())network.Save(true,false);
             return Refusal.None;
