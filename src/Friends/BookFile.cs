@@ -15,7 +15,6 @@ using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using RunicStorage.Core;
-using RT = RunicStorage.Core.Rules;
 
 namespace RunicStorage.Friends
 {
@@ -123,7 +122,7 @@ namespace RunicStorage.Friends
             if ((File.GetAttributes(path) & FileAttributes.ReparsePoint) != 0)
                 throw new IOException("Unexpected linked storage.");
         }
-        private static void Bytes(BinaryWriter writer, byte[] block)
+        private static void WriteBytes(BinaryWriter writer, byte[] block)
         {
             writer.Write(block.Length); writer.Write(block);
         }
@@ -172,9 +171,9 @@ namespace RunicStorage.Friends
                     // The header callback writes straight into the stream during Write while parts
                     // are collected, so the header block comes before the part count; parts never
                     // supplied are written as empty blocks.
-                    pair.Value.Write(null, (i, b) => parts[i] = b, h => Bytes(writer, h));
+                    pair.Value.Write(null, (i, b) => parts[i] = b, h => WriteBytes(writer, h));
                     writer.Write(parts.Length);
-                    foreach (byte[] p in parts) Bytes(writer, p ?? new byte[0]);
+                    foreach (byte[] p in parts) WriteBytes(writer, p ?? new byte[0]);
                 }
                 writer.Flush();
                 // The body is capped so that body plus the 32-byte hash stays within MaxSize.
@@ -233,7 +232,7 @@ namespace RunicStorage.Friends
                     Moved = reader.ReadInt32()
                 };
                 if (intent) book.Kind = legacyIntent ? RecordKind.LegacyIntent : RecordKind.Intent;
-                int count = reader.ReadInt32(), receipts = reader.ReadInt32();
+                int shelfCount = reader.ReadInt32(), receipts = reader.ReadInt32();
                 if (receipts < 0 || receipts > MaxReceipts) throw new InvalidDataException("Invalid receipt count.");
                 for (int r = 0; r < receipts; r++)
                 {
@@ -244,25 +243,25 @@ namespace RunicStorage.Friends
                 }
                 // The first book, with no Previous, must have no shelves and no player, as Create
                 // writes it; every later revision must name the player whose order produced it.
-                if (count < 0 || count > MaxModules || book.Version == Guid.Empty || book.Version == book.Previous
-                    || book.Moved < 0 || (book.Previous == Guid.Empty ? count != 0 || book.Player != 0 : book.Player == 0))
+                if (shelfCount < 0 || shelfCount > MaxModules || book.Version == Guid.Empty || book.Version == book.Previous
+                    || book.Moved < 0 || (book.Previous == Guid.Empty ? shelfCount != 0 || book.Player != 0 : book.Player == 0))
                     throw new InvalidDataException("Invalid book revision.");
-                for (int s = 0; s < count; s++)
+                for (int s = 0; s < shelfCount; s++)
                 {
                     Guid id = new Guid(reader.ReadBytes(16));
                     // Shelf ids must be nonzero, unique and different from the core id that names
                     // the book.
                     if (id == Guid.Empty || id == core || book.Shelves.ContainsKey(id)) throw new InvalidDataException("Invalid shelf.");
                     byte[] header = ReadBytes(reader, 2048);
-                    int number = reader.ReadInt32();
+                    int pageCount = reader.ReadInt32();
                     // The page count must fit what the highest tier allows; each header block is
                     // capped at 2048 bytes and each page at 49152.
-                    if (number < 1 || number > ModulePages.CountFor(RT.Tiers.Count)) throw new InvalidDataException("Invalid page count.");
-                    byte[][] parts = new byte[number][];
-                    for (int i = 0; i < number; i++) parts[i] = ReadBytes(reader, 3 * 16384);
-                    ModulePages module = ModulePages.Read(header, i => i < number ? parts[i] : null);
-                    if (module.Count != number) throw new InvalidDataException("Inconsistent shelf.");
-                    long stack = module.StackCount;
+                    if (pageCount < 1 || pageCount > ModulePages.CountFor(Rules.Tiers.Count)) throw new InvalidDataException("Invalid page count.");
+                    byte[][] parts = new byte[pageCount][];
+                    for (int i = 0; i < pageCount; i++) parts[i] = ReadBytes(reader, ModuleFormat.Limit);
+                    ModulePages module = ModulePages.Read(header, i => i < pageCount ? parts[i] : null);
+                    if (module.Count != pageCount) throw new InvalidDataException("Inconsistent shelf.");
+                    _ = module.StackCount;
                     book.Shelves.Add(id, module);
                 }
                 // Every byte before the hash must be consumed, so extra data after the last shelf
@@ -295,7 +294,7 @@ namespace RunicStorage.Friends
             if (Waiting) throw new IOException("Unresolved order.");
             return ReadAt(file);
         }
-        private string Intent(long actor)
+        private string IntentPath(long actor)
         {
             if (actor == 0) throw new InvalidDataException("Missing actor.");
             return Path.Combine(Path.GetDirectoryName(file),
@@ -308,13 +307,13 @@ namespace RunicStorage.Friends
         /// </summary>
         internal byte[] Remember(Book delta)
         {
-            string item = Intent(delta.Player);
+            string path = IntentPath(delta.Player);
             if (delta.Moved < 1 || delta.Shelves.Count != delta.Moved || delta.Stamp(delta.Player) != delta.Version
-                || delta.Previous == Guid.Empty || File.Exists(item))
+                || delta.Previous == Guid.Empty || File.Exists(path))
                 throw new IOException("Unsettled order.");
             Book record = delta.Copy(); record.Kind = RecordKind.Intent;
             byte[] data = Encode(record);
-            WriteNew(item + ".new", data); File.Move(item + ".new", item);
+            WriteNew(path + ".new", data); File.Move(path + ".new", path);
             return data;
         }
         /// <summary>
@@ -323,10 +322,10 @@ namespace RunicStorage.Friends
         /// </summary>
         internal Book Remembered(long actor)
         {
-            string item = Intent(actor);
-            if (File.Exists(item + ".new")) throw new IOException("Incomplete client intent.");
-            if (!File.Exists(item)) return null;
-            Book remembered = ReadAt(item, true);
+            string path = IntentPath(actor);
+            if (File.Exists(path + ".new")) throw new IOException("Incomplete client intent.");
+            if (!File.Exists(path)) return null;
+            Book remembered = ReadAt(path, true);
             if (remembered.Player != actor || remembered.Moved < 1 || remembered.Moved != remembered.Shelves.Count
                 || remembered.Stamp(actor) != remembered.Version)
                 throw new InvalidDataException("Mismatched client intent.");
@@ -340,7 +339,7 @@ namespace RunicStorage.Friends
         {
             Book stored = ticket == Guid.Empty ? null : Remembered(actor);
             if (stored == null || stored.Version != ticket) throw new IOException("Unexpected acknowledgement.");
-            File.Delete(Intent(actor));
+            File.Delete(IntentPath(actor));
         }
         /// <summary>
         /// Returns the book that recovery starts from. If the book already sits at the payment's
@@ -404,7 +403,7 @@ namespace RunicStorage.Friends
                 if (!delta.Shelves.TryGetValue(old.Key, out now))
                 { overlay.Shelves.Add(old.Key, old.Value); continue; }
                 if (now.Revision <= old.Value.Revision || now.Tier < old.Value.Tier
-                    || !RT.GetTier(now.Tier).AllowsStackCount(old.Value.StackCount, now.StackCount))
+                    || !Rules.GetTier(now.Tier).AllowsStackCount(old.Value.StackCount, now.StackCount))
                     throw new InvalidDataException("Invalid refreshed shrine.");
             }
             if (overlay.Shelves.Count != visible.Shelves.Count) throw new InvalidDataException("Unknown refreshed shrine.");
@@ -438,9 +437,9 @@ namespace RunicStorage.Friends
         /// </summary>
         internal Book Reconcile(long actor, Guid stamp, Book delta)
         {
-            Book b = RecoveryBase(actor, stamp, delta);
-            if (b.Version == delta.Version || stamp != delta.Version) return b;
-            Book final = Apply(b, delta, actor);
+            Book prior = RecoveryBase(actor, stamp, delta);
+            if (prior.Version == delta.Version || stamp != delta.Version) return prior;
+            Book final = Apply(prior, delta, actor);
             if (Waiting)
             {
                 string candidate = pending + ".new";
@@ -466,7 +465,7 @@ namespace RunicStorage.Friends
         /// </summary>
         internal void Attach(Book next, Guid id, int tier)
         {
-            if (id == Guid.Empty || next.Moved != 0 || tier < 1 || tier > RT.Tiers.Count || next.Shelves.ContainsKey(id))
+            if (id == Guid.Empty || next.Moved != 0 || tier < 1 || tier > Rules.Tiers.Count || next.Shelves.ContainsKey(id))
                 throw new InvalidDataException("Invalid physical shrine.");
             ModulePages module = ModulePages.Empty();
             for (int t = 2; t <= tier; t++) module = module.Next(t, _ => null);
@@ -512,7 +511,7 @@ namespace RunicStorage.Friends
                     if (shelf.Value.Revision != old.Revision + 1 || shelf.Value.Tier < old.Tier || shelf.Value.Tier > old.Tier + 1)
                         throw new InvalidDataException("Stale shelf.");
                     // Historical payments may already exceed the current capacity.
-                    if (!legacyPayment && !RT.GetTier(shelf.Value.Tier).AllowsStackCount(old.StackCount, shelf.Value.StackCount))
+                    if (!legacyPayment && !Rules.GetTier(shelf.Value.Tier).AllowsStackCount(old.StackCount, shelf.Value.StackCount))
                         throw new InvalidDataException("Shrine capacity exceeded.");
                 }
             }

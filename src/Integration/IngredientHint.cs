@@ -55,12 +55,12 @@ internal sealed class IngredientHint
     /// </summary>
     internal static void Restore(Transform element)
     {
-        if (!element.TryGetComponent<UITooltip>(out var tip) || !Rows.TryGetValue(tip, out var owned))
+        if (!element.TryGetComponent<UITooltip>(out var tip) || !Rows.TryGetValue(tip, out var hint))
             return;
-        if (tip.m_tooltipPrefab == owned.card)
-            tip.m_tooltipPrefab = owned.original;
-        if (tip.m_topic == owned.topic)
-            tip.Set(owned.oldTopic, tip.m_text);
+        if (tip.m_tooltipPrefab == hint.card)
+            tip.m_tooltipPrefab = hint.original;
+        if (tip.m_topic == hint.topic)
+            tip.Set(hint.oldTopic, tip.m_text);
         Rows.Remove(tip);
     }
 
@@ -78,29 +78,29 @@ internal sealed class IngredientHint
         }
         if (!element.TryGetComponent<UITooltip>(out var tip))
             return;
-        if (!Rows.TryGetValue(tip, out var owned))
+        if (!Rows.TryGetValue(tip, out var hint))
         {
-            owned = new IngredientHint(tip, InventoryCard(tip));
-            Rows.Add(tip, owned);
-            tip.m_tooltipPrefab = owned.card;
+            hint = new IngredientHint(tip, InventoryCard(tip));
+            Rows.Add(tip, hint);
+            tip.m_tooltipPrefab = hint.card;
         }
 
         var item = tip.m_text;
-        var language = Localization.instance.GetSelectedLanguage() == "German";
-        if (owned.topic != item || owned.carried != local || owned.stored != remote || owned.german != language)
+        var german = Localization.instance.GetSelectedLanguage() == "German";
+        if (hint.topic != item || hint.carried != local || hint.stored != remote || hint.german != german)
         {
-            owned.topic = item;
-            owned.carried = local;
-            owned.stored = remote;
-            owned.german = language;
-            owned.body = language
+            hint.topic = item;
+            hint.carried = local;
+            hint.stored = remote;
+            hint.german = german;
+            hint.body = german
                 ? $"Inventar {local}  ·  Runenlager {remote}"
                 : $"Inventory {local}  ·  Runic storage {remote}";
-            tip.Set(item, owned.body);
+            tip.Set(item, hint.body);
         }
         else
         {
-            tip.m_text = owned.body;
+            tip.m_text = hint.body;
         }
     }
 }

@@ -136,9 +136,9 @@ internal static class NativeCrafting {
             // The recount happens before any field is updated, so an exception while counting
             // leaves the previous cache entry intact.
             var counted = new Totals(inventories);
-            var verified = new WeakReference<Inventory>[inventories.Count];
-            for (var i = 0; i < verified.Length; i++) verified[i] = new WeakReference<Inventory>(inventories[i]);
-            sources = verified;
+            var references = new WeakReference<Inventory>[inventories.Count];
+            for (var i = 0; i < references.Length; i++) references[i] = new WeakReference<Inventory>(inventories[i]);
+            sources = references;
             core = id;
             epoch = revision;
             level = Game.m_worldLevel;
@@ -172,19 +172,19 @@ internal static class NativeCrafting {
     /// leave the outer state untouched.
     /// </summary>
     private readonly struct ReadScope : IDisposable {
-        private readonly Totals previous;
-        private readonly bool oneOf;
+        private readonly Totals previousReading;
+        private readonly bool previousAlternatives;
 
         internal ReadScope(Totals totals, bool onlyOne) {
-            previous = reading;
-            oneOf = alternatives;
+            previousReading = reading;
+            previousAlternatives = alternatives;
             reading = totals;
             alternatives = onlyOne;
         }
 
         public void Dispose() {
-            reading = previous;
-            alternatives = oneOf;
+            reading = previousReading;
+            alternatives = previousAlternatives;
         }
     }
 
@@ -437,24 +437,24 @@ internal static class NativeCrafting {
         var inventory = actor.GetInventory();
         item = actor.GetFirstRequiredItem(inventory, recipe, quality, out cost, out var extra, multiplier);
         var rows = PlayerSlots.VisibleRows(inventory);
-        Choice options = null;
+        Choice picked = null;
         // && binds tighter than ||. The native pick is replaced when there is none, or when
         // modules exist and that item cannot actually be spent from the visible backpack in the
         // needed quantity.
         if (item == null || modules is { Count: > 0 } &&
             (!Spendable(item, item.m_shared.m_name, item.m_quality, rows, actor) ||
              LocalCount(inventory, item.m_shared.m_name, item.m_quality, rows, actor) < cost))
-            options = FindAlternative(actor, recipe, quality, multiplier, modules);
-        else options = new Choice { Recipe = recipe, Item = item, Cost = cost, Extra = extra };
+            picked = FindAlternative(actor, recipe, quality, multiplier, modules);
+        else picked = new Choice { Recipe = recipe, Item = item, Cost = cost, Extra = extra };
         // No usable option reports zero cost, no item and a zero amount.
-        if (options == null) {
+        if (picked == null) {
             cost = 0;
             item = null;
             return 0;
         }
         var previous = choice;
-        choice = options;
-        if (payment != null) payment.Ingredient = options;
+        choice = picked;
+        if (payment != null) payment.Ingredient = picked;
         // SelectedIngredient, redirected inside GetAmount, returns this choice. The previous
         // choice is restored in finally so nested or failing calls leave no residue.
         try { return recipe.GetAmount(quality, out cost, out item, multiplier); } finally { choice = previous; }
@@ -839,16 +839,16 @@ internal static class NativeCrafting {
             // With a planned one-ingredient choice, only that material is inspected, at the chosen
             // item's quality and cost.
             if (planned != null && planned.Item.m_shared.m_name != name) continue;
-            var stack = planned?.Item.m_quality ?? quality;
-            var mark = (planned?.Cost ?? checked(requirement.GetAmount(order.Quality) * order.Multiplier)) -
-                       LocalCount(local, name, stack, payment.VisibleRows, payment.Actor);
+            var materialQuality = planned?.Item.m_quality ?? quality;
+            var remaining = (planned?.Cost ?? checked(requirement.GetAmount(order.Quality) * order.Multiplier)) -
+                       LocalCount(local, name, materialQuality, payment.VisibleRows, payment.Actor);
             // With a cost of 6 and 2 spendable in the backpack, 4 remain to cover. If module A
             // holds 3, A is checked and 1 remains, so B is checked as well, and the walk stops
             // once nothing remains.
             foreach (var module in payment.Modules) {
-                if (mark <= 0) break;
-                if (module.ItemCheated(name, stack, world)) return true;
-                mark -= module.CountItems(name, stack, world);
+                if (remaining <= 0) break;
+                if (module.ItemCheated(name, materialQuality, world)) return true;
+                remaining -= module.CountItems(name, materialQuality, world);
             }
         }
         return false;
