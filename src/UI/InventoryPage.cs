@@ -178,8 +178,8 @@ internal sealed class InventoryPage : Page
         // Bulk buttons need no pending request, readable stars and at least one module.
         existing.interactable = all.interactable = auto.interactable = !waiting && Window.Pins.Available && Data.Modules.Count != 0;
         // The last argument highlights the filter button whenever the category is not the first
-        // one, All.
-        Controls.SetButton(filter, filters[(int)model.Category], true, model.Category != 0);
+        // one, Everything.
+        Controls.SetButton(filter, filters[(int)model.Category], true, model.Category != Filter.Everything);
         Controls.SetButton(sort, orders[(int)model.Order], true, false);
         Controls.SetButton(view, model.Grouped ? T("Mengen", "Totals") : T("Stapel", "Stacks"), true, false);
         Controls.Hint(filter, T("Filtern", "Filter"), string.Join(" · ", filters));
@@ -232,15 +232,15 @@ internal sealed class InventoryPage : Page
         var max = (int)Math.Min(int.MaxValue, entry.Count);
         // One stack is the item's max stack size, at least 1 and at most what is stored. For
         // example, 250 stored with a max of 100 gives 100, and 30 stored gives 30.
-        var one = Math.Min(max, Math.Max(1, item.m_shared.m_maxStackSize));
+        var oneStack = Math.Min(max, Math.Max(1, item.m_shared.m_maxStackSize));
         // Shift only prompts when more than one item is stored. Shift on a single item behaves
         // like Ctrl.
         if (shift && max > 1) Ask(item, max, amount => Withdraw(sources, amount));
-        else if (ctrl || shift) Withdraw(sources, one);
+        else if (ctrl || shift) Withdraw(sources, oneStack);
         else
         {
             held = sources;
-            carriedAmount = one;
+            carriedAmount = oneStack;
             var menu = InventoryGui.instance;
             // The cursor is a copy of the game's drag-item prefab. Its raycasts are turned off so
             // it never covers the target that ReleasePointer looks for under the pointer.
@@ -251,7 +251,7 @@ internal sealed class InventoryPage : Page
             foreach (var graphic in cursor.GetComponentsInChildren<Graphic>(true)) graphic.raycastTarget = false;
             cursor.transform.Find("icon").GetComponent<Image>().sprite = ItemIcon(item);
             cursor.transform.Find("name").GetComponent<TMP_Text>().text = entry.Name;
-            cursor.transform.Find("amount").GetComponent<TMP_Text>().text = one > 1 ? one.ToString() : "";
+            cursor.transform.Find("amount").GetComponent<TMP_Text>().text = oneStack > 1 ? oneStack.ToString() : "";
             cursor.transform.position = ZInput.pointerPosition;
             UITooltip.HideTooltip();
         }

@@ -45,7 +45,7 @@ internal sealed class ScrollingRows
         /// <summary>
         /// The star's button; null until Star runs, which is why other code checks it before use.
         /// </summary>
-        private RowButton mark;
+        private RowButton starButton;
 
         /// <summary>
         /// Cached tooltip bodies for the row and for the star; overStar says which one is currently
@@ -70,14 +70,14 @@ internal sealed class ScrollingRows
             button = rect.gameObject.AddComponent<RowButton>();
             button.targetGraphic = background;
             button.navigation = new() { mode = Navigation.Mode.None };
-            ColorBlock pip = button.colors;
+            ColorBlock colors = button.colors;
             // Normal and selected share one colour, so the button never keeps a lasting selected
             // look; selection is drawn by Highlight instead.
-            pip.normalColor = pip.selectedColor = new Color32(61, 49, 42, 105);
-            pip.highlightedColor = new Color32(128, 96, 59, 165);
-            pip.pressedColor = new Color32(169, 125, 64, 190);
-            pip.fadeDuration = .06f;
-            button.colors = pip;
+            colors.normalColor = colors.selectedColor = new Color32(61, 49, 42, 105);
+            colors.highlightedColor = new Color32(128, 96, 59, 165);
+            colors.pressedColor = new Color32(169, 125, 64, 190);
+            colors.fadeDuration = .06f;
+            button.colors = colors;
             button.onClick.AddListener(() => TerminalUI.Guard(delegate
             {
                 // A Quick press goes to the quick handler when one was supplied; any other press
@@ -88,14 +88,14 @@ internal sealed class ScrollingRows
 
             icon = Icon(rect, 7, 2, height - 6);
             // Text starts after a square icon area plus padding; for width 400, height 50 and
-            // numberWidth 80, wide is 60 and text is 400 - 60 - 80 - 10 = 250.
-            float wide = height + 10;
-            float text = width - wide - numberWidth - 10;
+            // numberWidth 80, textLeft is 60 and textWidth is 400 - 60 - 80 - 10 = 250.
+            float textLeft = height + 10;
+            float textWidth = width - textLeft - numberWidth - 10;
             // Midline of the row background; for height 50 it is 24, so the title starts 23 above
             // it and the note 1 below it.
             float centre = (height - 2) * .5f;
-            title = Label(rect, "", wide, centre - 23, text, 25, 20, Color.white);
-            note = Label(rect, "", wide, centre + 1, text, 21, 16, Soft);
+            title = Label(rect, "", textLeft, centre - 23, textWidth, 25, 20, Color.white);
+            note = Label(rect, "", textLeft, centre + 1, textWidth, 21, 16, Soft);
             number = Label(rect, "", width - numberWidth - 8, 0, numberWidth, height - 2, 21, Bone, TextAlignmentOptions.Right, false, false);
         }
 
@@ -112,7 +112,7 @@ internal sealed class ScrollingRows
                 // A press armed on the old occupant must not be completed by the
                 // second half of the same gesture landing on the new one.
                 button.Disarm();
-                if (mark) mark.Disarm();
+                if (starButton) starButton.Disarm();
             }
             Index = index;
             // activeSelf is checked first so SetActive runs only on a real change.
@@ -143,12 +143,12 @@ internal sealed class ScrollingRows
             Highlight(selected);
             title.text = caption;
             note.text = detail;
-            RectTransform name = title.rectTransform;
+            RectTransform titleRect = title.rectTransform;
             // The title is centred when there is no detail line and raised when there is; for a 48
             // px background it gets y 12.5 - 24 = -11.5 alone, or 23 - 24 = -1 with a note.
-            Vector2 where = name.anchoredPosition;
+            Vector2 where = titleRect.anchoredPosition;
             where.y = (string.IsNullOrEmpty(detail) ? 12.5f : 23) - background.rectTransform.sizeDelta.y * .5f;
-            name.anchoredPosition = where;
+            titleRect.anchoredPosition = where;
             number.text = value;
             number.color = valueColor ?? Bone;
             SetSprite(icon, sprite);
@@ -176,7 +176,7 @@ internal sealed class ScrollingRows
         private void HoverStar(bool inside, PointerEventData pointer)
         {
             overStar = inside;
-            GameObject target = inside ? mark.gameObject : background.gameObject;
+            GameObject target = inside ? starButton.gameObject : background.gameObject;
             Hint(background, title.text, inside ? starTip : rowTip);
             UITooltip tooltip = background.GetComponent<UITooltip>();
             if (tooltip && tooltip.isActiveAndEnabled && pointer.pointerCurrentRaycast.gameObject == target && !ZInput.IsTouchActive())
@@ -194,13 +194,13 @@ internal sealed class ScrollingRows
                 // branch.
                 GameObject holder = Box(rect, "KeepStar", rect.sizeDelta.x - 42, 2, 40, 42).gameObject;
                 star = holder.AddComponent<KeepStar>();
-                mark = holder.AddComponent<RowButton>();
-                mark.targetGraphic = star;
-                mark.navigation = new() { mode = Navigation.Mode.None };
-                mark.Hover = HoverStar;
+                starButton = holder.AddComponent<RowButton>();
+                starButton.targetGraphic = star;
+                starButton.navigation = new() { mode = Navigation.Mode.None };
+                starButton.Hover = HoverStar;
                 // The toggle delegate is captured on the first call only; later calls with another
                 // delegate do not replace it.
-                mark.onClick.AddListener(() => TerminalUI.Guard(() => toggle(Index)));
+                starButton.onClick.AddListener(() => TerminalUI.Guard(() => toggle(Index)));
                 number.rectTransform.anchoredPosition += Vector2.left * 40;
                 title.rectTransform.sizeDelta -= new Vector2(40, 0);
                 note.rectTransform.sizeDelta -= new Vector2(40, 0);
@@ -208,7 +208,7 @@ internal sealed class ScrollingRows
             star.Mark(marked);
             // available decides only whether the star can be pressed; its marked state still
             // shows.
-            mark.interactable = available;
+            starButton.interactable = available;
             starTip = hint;
             if (overStar) Hint(background, title.text, starTip);
         }
@@ -260,17 +260,17 @@ internal sealed class ScrollingRows
         scroll.content = content;
 
         Image track = Paint(frame, width - bar + 6, 0, 10, height, Ink, "Scrollbar");
-        Scrollbar bar2 = track.gameObject.AddComponent<Scrollbar>();
+        Scrollbar scrollbar = track.gameObject.AddComponent<Scrollbar>();
         // The thumb has a fixed 14 px height in a range box inset 7 px at each end.
         Image thumb = Paint(Box(track.transform, "Range", 0, 7, 10, height - 14), 0, 0, 10, 14, Color.white, "Thumb");
         thumb.rectTransform.pivot = Vector2.one * .5f;
         thumb.rectTransform.sizeDelta = new(0, 14);
-        bar2.targetGraphic = thumb;
-        bar2.handleRect = thumb.rectTransform;
-        bar2.direction = Scrollbar.Direction.BottomToTop;
-        bar2.navigation = new() { mode = Navigation.Mode.None };
-        Gui.ApplyScrollbarStyle(bar2);
-        scroll.verticalScrollbar = bar2;
+        scrollbar.targetGraphic = thumb;
+        scrollbar.handleRect = thumb.rectTransform;
+        scrollbar.direction = Scrollbar.Direction.BottomToTop;
+        scrollbar.navigation = new() { mode = Navigation.Mode.None };
+        Gui.ApplyScrollbarStyle(scrollbar);
+        scroll.verticalScrollbar = scrollbar;
         scroll.verticalScrollbarVisibility = ScrollRect.ScrollbarVisibility.AutoHide;
 
         // Sits over the whole frame; Bind enables it only when the count is zero.

@@ -64,14 +64,13 @@ internal sealed class ShrineGrid
     {
         this.press = press;
         this.toggleStar = toggleStar;
-        const int pitch = Pitch;
 
         scroll = root.gameObject.AddComponent<ScrollRect>();
         scroll.horizontal = false;
         scroll.vertical = true;
         scroll.inertia = false;
         scroll.movementType = ScrollRect.MovementType.Clamped;
-        scroll.scrollSensitivity = pitch;
+        scroll.scrollSensitivity = Pitch;
         RectTransform viewport = Paint(root, 0, 0, Width, Height, Color.clear, "Viewport", true).rectTransform;
         viewport.gameObject.AddComponent<RectMask2D>();
         // A press on the viewport outside any slot is reported with index -1.
@@ -228,12 +227,12 @@ internal sealed class ShrineGrid
             wearTrack = Paint(slot, 6, 66, 66, 7, new Color32(12, 8, 5, 205), "Wear", false);
             wear = Paint(wearTrack.transform, 1, 1, 64, 5, Color.white, "Fill", false);
 
-            GameObject starX = Box(slot, "Star", 2, 2, 21, 21).gameObject;
-            star = starX.AddComponent<KeepStar>();
-            Outline outline = starX.AddComponent<Outline>();
+            GameObject starBox = Box(slot, "Star", 2, 2, 21, 21).gameObject;
+            star = starBox.AddComponent<KeepStar>();
+            Outline outline = starBox.AddComponent<Outline>();
             outline.effectDistance = new(.8f, -.8f);
             outline.effectColor = new Color32(28, 16, 5, 210);
-            starInput = starX.AddComponent<ShrineGridPointer>();
+            starInput = starBox.AddComponent<ShrineGridPointer>();
             starInput.Hover = Hover;
             // Toggles only a filled slot while unlocked, with the index current at the click.
             starInput.Toggle = () => { if (!owner.locked && entry != null) owner.toggleStar(index); };
@@ -330,17 +329,17 @@ internal sealed class ShrineGrid
             }
 
             // The badge shows only when there is no quality readout: no-portal first, then food.
-            Image badge = null;
+            Image badgeSource = null;
             if (filled && quality.text.Length == 0)
             {
-                if (!shared.m_teleportable) badge = noPortal;
-                else if (shared.m_food > 0 || shared.m_foodStamina > 0 || shared.m_foodEitr > 0) badge = food;
+                if (!shared.m_teleportable) badgeSource = noPortal;
+                else if (shared.m_food > 0 || shared.m_foodStamina > 0 || shared.m_foodEitr > 0) badgeSource = food;
             }
-            SetSprite(this.badge, badge ? badge.sprite : null);
+            SetSprite(this.badge, badgeSource ? badgeSource.sprite : null);
             // No-portal keeps its own colour. Food is tinted by its largest value: blue when
             // m_foodEitr is above both others, red when m_food leads m_foodStamina, yellow when
             // stamina leads, white on a tie.
-            if (badge) this.badge.color = badge != food ? badge.color
+            if (badgeSource) this.badge.color = badgeSource != food ? badgeSource.color
                 : shared.m_foodEitr > Mathf.Max(shared.m_food, shared.m_foodStamina) ? new Color(.6f, .6f, 1)
                 : shared.m_food > shared.m_foodStamina ? new Color(1, .5f, .5f)
                 : shared.m_foodStamina > shared.m_food ? new Color(1, 1, .5f) : Color.white;

@@ -7,7 +7,6 @@
  */
 using UnityEngine;
 using UnityEngine.EventSystems;
-using ValheimInput = global::ZInput;
 
 namespace RunicStorage.UI;
 internal sealed class ShrineGridPointer : MonoBehaviour, IPointerDownHandler, IPointerEnterHandler, IPointerExitHandler, IPointerClickHandler, IDragHandler, ICanvasRaycastFilter
@@ -27,10 +26,9 @@ internal sealed class ShrineGridPointer : MonoBehaviour, IPointerDownHandler, IP
         // Cells without Toggle always accept raycasts.
         if (Toggle == null)
             return true;
-        var dialog = TerminalUI.Active;
-        return InventoryBridge.Dragged == null && !(dialog?.Inventory?.Holding ?? false) &&
-               !Dialog.ControlHeld && !ValheimInput.GetKey(KeyCode.LeftShift) &&
-               !ValheimInput.GetKey(KeyCode.RightShift);
+        return InventoryBridge.Dragged == null && !(TerminalUI.Active?.Inventory?.Holding ?? false) &&
+               !Dialog.ControlHeld && !ZInput.GetKey(KeyCode.LeftShift) &&
+               !ZInput.GetKey(KeyCode.RightShift);
     }
 
     public void OnPointerDown(PointerEventData e)

@@ -82,7 +82,7 @@ internal sealed class StackList
         /// <summary>
         /// Group entries keyed by prefab, rebuilt on every grouped View.
         /// </summary>
-        private readonly Dictionary<string, Entry> totals =
+        private readonly Dictionary<string, Entry> groups =
             new Dictionary<string, Entry>(StringComparer.Ordinal);
         /// <summary>
         /// Sum of every stack size, reported as VisibleUnits when neither filtering nor grouping
@@ -98,7 +98,7 @@ internal sealed class StackList
             variants.Clear();
             labels.Clear();
             filtered.Clear();
-            totals.Clear();
+            groups.Clear();
             total = VisibleUnits = 0L;
             Array.Clear(ordered, 0, ordered.Length);
         }
@@ -156,17 +156,17 @@ internal sealed class StackList
             // With zero or one label every Rank keeps its default of 0, which is already right.
             if (labels.Count <= 1) return;
             var comparer = StringComparer.CurrentCultureIgnoreCase;
-            var index = labels.ToArray();
+            var byName = labels.ToArray();
             // Sorting a copy leaves labels in load order, which View relies on so the earliest
             // label of a prefab heads its group.
-            Array.Sort(index, (a, b) => comparer.Compare(a.Name, b.Name));
+            Array.Sort(byName, (a, b) => comparer.Compare(a.Name, b.Name));
             int rank = 0;
             for (int i = 1; i < labels.Count; i++)
             {
                 // Ranks are dense, e.g. names Axe, axe, Bow get 0, 0, 1, so an array of
                 // labels.Count counters always covers every rank.
-                if (!comparer.Equals(index[i].Name, index[i - 1].Name)) rank++;
-                index[i].Rank = rank;
+                if (!comparer.Equals(byName[i].Name, byName[i - 1].Name)) rank++;
+                byName[i].Rank = rank;
             }
         }
 
@@ -237,8 +237,8 @@ internal sealed class StackList
 
         private Entry[] Sorted(Sort order)
         {
-            var slot = (int)order;
-            if (ordered[slot] != null) return ordered[slot];
+            var orderIndex = (int)order;
+            if (ordered[orderIndex] != null) return ordered[orderIndex];
             if (order != Sort.Name)
             {
                 var list = new Entry[all.Count];
@@ -249,9 +249,9 @@ internal sealed class StackList
                     !(order == Sort.Slot ? PlaceSlots(list) : SortNumbers(list, order == Sort.Quality)))
                 {
                     all.CopyTo(list);
-                    Array.Sort(list, Comparisons[slot]);
+                    Array.Sort(list, Comparisons[orderIndex]);
                 }
-                return ordered[slot] = list;
+                return ordered[orderIndex] = list;
             }
             // Counting sort on the name rank; equal ranks keep load order.
             var count = new int[labels.Count];
@@ -266,10 +266,10 @@ internal sealed class StackList
                 var row = all[i];
                 ranked[--count[row.Label.Rank]] = row;
             }
-            return ordered[slot] = ranked;
+            return ordered[orderIndex] = ranked;
         }
 
-        private bool SortNumbers(Entry[] values, bool quality)
+        private bool SortNumbers(Entry[] result, bool quality)
         {
             int Value(Entry row) => quality ? row.Source.Item.m_quality : row.Source.Item.m_stack;
             int max = 0;
@@ -283,17 +283,17 @@ internal sealed class StackList
             }
             // Distributing rows in name order keeps name order among equal values, the same
             // tie-break the comparison sort uses.
-            var names = Sorted(Sort.Name);
+            var byName = Sorted(Sort.Name);
             var count = new int[max + 1];
-            foreach (var row in names) count[Value(row)]++;
+            foreach (var row in byName) count[Value(row)]++;
             // Suffix sums make count[v] the end of value v's block with larger values first.
             // Values 3, 1, 3 give counts [0,1,0,2], then [3,3,2,2]; the 3s fill slots 0 and 1 and
             // the 1 fills slot 2.
             for (int i = max - 1; i >= 0; i--) count[i] += count[i + 1];
-            for (int i = names.Length - 1; i >= 0; i--)
+            for (int i = byName.Length - 1; i >= 0; i--)
             {
-                var row = names[i];
-                values[--count[Value(row)]] = row;
+                var row = byName[i];
+                result[--count[Value(row)]] = row;
             }
             return true;
         }
@@ -301,7 +301,7 @@ internal sealed class StackList
         // Stacks on one container grid are disjoint, so a row-major placement
         // is exact. Unordered modules, out-of-range or duplicate cells and
         // sparse grids fall back to the comparison sort.
-        private bool PlaceSlots(Entry[] values)
+        private bool PlaceSlots(Entry[] result)
         {
             var tiers = Rules.Tiers;
             // Cell capacity comes from the last entry of Rules.Tiers, read as rows of 32 cells; a
@@ -324,9 +324,9 @@ internal sealed class StackList
                     var at = row.Source.Item.m_gridPos;
                     // The uint casts make negative coordinates fail the same bound check as
                     // too-large ones.
-                    if ((uint)at.x >= 32u || (long)(uint)at.y >= cells / 32) return false;
+                    if ((uint)at.x >= ModuleFormat.Width || (uint)at.y >= cells / ModuleFormat.Width) return false;
                     // e.g. x 5, y 2 maps to cell 69.
-                    int cell = at.y * 32 + at.x;
+                    int cell = at.y * ModuleFormat.Width + at.x;
                     if (placed[cell] != null) return false;
                     placed[cell] = row;
                     if (cell > largest) largest = cell;
@@ -341,7 +341,7 @@ internal sealed class StackList
                 for (int to = start, i = 0; i <= largest; i++)
                     if (placed[i] != null)
                     {
-                        values[to++] = placed[i];
+                        result[to++] = placed[i];
                         placed[i] = null;
                     }
                 start = end;
@@ -358,8 +358,7 @@ internal sealed class StackList
                 return Array.Empty<string>();
             // A single stack transfers itself; a group must transfer every
             // identity it totals.
-            var unique = entry.Stacks == 1;
-            if (unique) return new[] { entry.Source.Id };
+            if (entry.Stacks == 1) return new[] { entry.Source.Id };
             var results = new List<string>(entry.Stacks);
             // Rows are collected by prefab across all of its labels; in a filtered view only rows
             // whose label matched are included.
@@ -411,19 +410,19 @@ internal sealed class StackList
             // Every matching label of one prefab merges into a single entry headed by the first
             // such label in load order; Count and Stacks become sums, so a group of several stacks
             // has no Exact row and is not Transferable.
-            totals.Clear();
+            groups.Clear();
             foreach (var label in labels)
             {
                 if (filtering && !label.Matches) continue;
                 VisibleUnits += label.Total;
-                if (!totals.TryGetValue(label.Prefab, out var group))
+                if (!groups.TryGetValue(label.Prefab, out var group))
                 {
                     group = new Entry(all[label.First].Source, label, label.First)
                     {
                         Count = label.Total,
                         Stacks = label.Stacks
                     };
-                    totals.Add(label.Prefab, group);
+                    groups.Add(label.Prefab, group);
                     filtered.Add(group);
                 }
                 else
