@@ -240,18 +240,18 @@ namespace RunicStorage.Assets
                     }
                 }
             }
-            // Snap points lie on y 0 at x = ±step and z = ±slot, and modules add one more at z 0
+            // Snap points lie on y 0 at x = ±snapX and z = ±snapZ, and modules add one more at z 0
             // on each side. The core gets four at (±1.2, ±0.8), the terminal four at (±0.6, ±0.5),
             // and a module six at x ±0.6 with z of -0.6, 0 or 0.6.
-            float step = core ? 1.2f : 0.6f;
-            float slot = core ? 0.8f : terminal ? 0.5f : 0.6f;
-            for (int tier = -1; tier <= 1; tier += 2)
+            float snapX = core ? 1.2f : 0.6f;
+            float snapZ = core ? 0.8f : terminal ? 0.5f : 0.6f;
+            for (int side = -1; side <= 1; side += 2)
             {
-                foreach (float offset in new float[] { -slot, slot })
+                foreach (float offset in new float[] { -snapZ, snapZ })
                 {
-                    Snap(root, tier * step, offset);
+                    Snap(root, side * snapX, offset);
                 }
-                if (!core && !terminal) { Snap(root, tier * step, 0f); }
+                if (!core && !terminal) { Snap(root, side * snapX, 0f); }
             }
         }
 
@@ -263,9 +263,9 @@ namespace RunicStorage.Assets
             snap.transform.localPosition = new Vector3(x, 0f, z);
         }
 
-        static void Box(GameObject obj, float x, float y, float z, float centerY = 0f, float centerX = 0f, float centerZ = 0f)
+        static void Box(GameObject target, float x, float y, float z, float centerY = 0f, float centerX = 0f, float centerZ = 0f)
         {
-            BoxCollider collider = obj.AddComponent<BoxCollider>();
+            BoxCollider collider = target.AddComponent<BoxCollider>();
             collider.center = new Vector3(centerX, centerY, centerZ);
             collider.size = new Vector3(x, y, z);
         }
@@ -327,26 +327,25 @@ namespace RunicStorage.Assets
         {
             // Prefers the resolved piece shader, then a supported Custom/Piece found by name, then
             // Standard, and throws if none is supported. The two shaders name their metal map and
-            // extras differently, which is why pieceShader selects the property names below.
-            Shader stationShader = _pieceShader ? _pieceShader : Shader.Find("Custom/Piece");
-            bool pieceShader = stationShader && stationShader.isSupported;
-            if (!pieceShader) { stationShader = Shader.Find("Standard"); }
-            if (!stationShader || !stationShader.isSupported) { throw new InvalidOperationException("Runic Storage needs Custom/Piece or Standard"); }
-            Material result = new Material(stationShader);
-            result.name = "RS_Smithwork";
-            result.hideFlags = Keep;
-            Material material = result;
+            // extras differently, which is why usesPieceShader selects the property names below.
+            Shader shader = _pieceShader ? _pieceShader : Shader.Find("Custom/Piece");
+            bool usesPieceShader = shader && shader.isSupported;
+            if (!usesPieceShader) { shader = Shader.Find("Standard"); }
+            if (!shader || !shader.isSupported) { throw new InvalidOperationException("Runic Storage needs Custom/Piece or Standard"); }
+            Material material = new Material(shader);
+            material.name = "RS_Smithwork";
+            material.hideFlags = Keep;
             // These four textures use the default atlas setting, so they have mipmaps and point
             // filtering. The colour and emission maps are sRGB, while relief and metal are linear.
             material.SetTexture("_MainTex", LoadTexture("hue.png", false));
             material.SetTexture("_BumpMap", LoadTexture("relief.png", true));
-            material.SetTexture(pieceShader ? "_MetallicTex" : "_MetallicGlossMap", LoadTexture("metal.png", true));
+            material.SetTexture(usesPieceShader ? "_MetallicTex" : "_MetallicGlossMap", LoadTexture("metal.png", true));
             material.SetTexture("_EmissionMap", LoadTexture("embers.png", false));
             material.SetColor("_EmissionColor", Color.white);
             material.SetFloat("_Metallic", 1f);
             material.SetFloat("_Glossiness", 0.105f);
             material.SetFloat("_BumpScale", 0.85f);
-            if (pieceShader)
+            if (usesPieceShader)
             {
                 material.SetFloat("_MetallicAlphaGloss", 0.49f);
                 material.SetFloat("_ValueNoise", 0f);
@@ -392,10 +391,10 @@ namespace RunicStorage.Assets
                 Mesh[] result = new Mesh[count];
                 for (int part = 0; part < count; part++)
                 {
-                    int vertices = reader.ReadUInt16(), triangles = reader.ReadUInt16();
-                    // triangles counts indices, so it must be a multiple of three. With 16-bit
+                    int vertices = reader.ReadUInt16(), indexCount = reader.ReadUInt16();
+                    // The index count must be a multiple of three. With 16-bit
                     // counts, every index also fits the default 16-bit mesh index format.
-                    if (vertices < 3 || triangles < 3 || triangles % 3 != 0) { throw new InvalidDataException("Invalid model counts for " + key); }
+                    if (vertices < 3 || indexCount < 3 || indexCount % 3 != 0) { throw new InvalidDataException("Invalid model counts for " + key); }
                     Vector3[] positions = new Vector3[vertices], normals = new Vector3[vertices];
                     Vector2[] uvs = new Vector2[vertices];
                     for (int index = 0; index < vertices; index++)
@@ -407,8 +406,8 @@ namespace RunicStorage.Assets
                         normals[index] = new Vector3(reader.ReadSByte(), reader.ReadSByte(), reader.ReadSByte()).normalized;
                         uvs[index] = new Vector2(reader.ReadUInt16(), reader.ReadUInt16()) / 65535f;
                     }
-                    int[] faces = new int[triangles];
-                    for (int index = 0; index < triangles; index++)
+                    int[] faces = new int[indexCount];
+                    for (int index = 0; index < indexCount; index++)
                     {
                         faces[index] = reader.ReadUInt16();
                         if (faces[index] >= vertices) { throw new InvalidDataException("Invalid mesh vertex for " + key); }

@@ -198,23 +198,23 @@ namespace RunicStorage.UI {
 
     // Borrows the inventory grid's tooltip prefab; an empty description turns the tooltip off.
     internal static void Hint(Component target, string title, string description) {
-      var collider = target.GetComponent<UITooltip>();
+      var tooltip = target.GetComponent<UITooltip>();
       if (string.IsNullOrEmpty(description)) {
-        if (collider) collider.enabled = false;
+        if (tooltip) tooltip.enabled = false;
         return;
       }
       // A tooltip is added only once, on first use; if the inventory screen or its grid prefab is
       // not ready yet, the call quietly does nothing.
-      if (!collider) {
+      if (!tooltip) {
         InventoryGui inventory = InventoryGui.instance;
         if (!inventory || !inventory.m_playerGrid || !inventory.m_playerGrid.m_elementPrefab) return;
-        UITooltip hover = inventory.m_playerGrid.m_elementPrefab.GetComponentInChildren<UITooltip>(true);
-        if (!hover || !hover.m_tooltipPrefab) return;
-        collider = target.gameObject.AddComponent<UITooltip>();
-        collider.m_tooltipPrefab = hover.m_tooltipPrefab;
+        UITooltip template = inventory.m_playerGrid.m_elementPrefab.GetComponentInChildren<UITooltip>(true);
+        if (!template || !template.m_tooltipPrefab) return;
+        tooltip = target.gameObject.AddComponent<UITooltip>();
+        tooltip.m_tooltipPrefab = template.m_tooltipPrefab;
       }
-      collider.enabled = true;
-      collider.Set(title, description, null, Vector2.zero);
+      tooltip.enabled = true;
+      tooltip.Set(title, description, null, Vector2.zero);
     }
   }
 }

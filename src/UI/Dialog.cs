@@ -24,7 +24,7 @@ internal sealed class Dialog
     /// Layout sizes for the window; tab i sits at x = 26 + i * (TabWidth + 6), so tab 0 is at 26
     /// and tab 1 at 167.
     /// </summary>
-    private const int Width = 708, Height = 756, TabCount = 2, TabWidth = 135;
+    private const int Width = InventoryLayout.Width, Height = InventoryLayout.Height, TabCount = 2, TabWidth = 135;
     private readonly bool german;
     private readonly long playerId;
     private Button refreshButton;
@@ -143,13 +143,13 @@ internal sealed class Dialog
         var heading = Label(panel, T("Runenlager", "Runic Storage"), 29, 15, 232, 46,
             37, Gold, TMPro.TextAlignmentOptions.Left, true);
         // Copies the player-name font so the heading matches the inventory's style.
-        var genuine = gui.m_playerName;
-        if (genuine && genuine.font && genuine.fontSharedMaterial)
+        var playerName = gui.m_playerName;
+        if (playerName && playerName.font && playerName.fontSharedMaterial)
         {
-            heading.font = genuine.font;
-            heading.fontSharedMaterial = genuine.fontSharedMaterial;
-            heading.fontStyle = genuine.fontStyle;
-            heading.color = genuine.color;
+            heading.font = playerName.font;
+            heading.fontSharedMaterial = playerName.fontSharedMaterial;
+            heading.fontStyle = playerName.fontStyle;
+            heading.color = playerName.color;
         }
         capacity = Label(panel, "", 268, 15, 202, 30, 20, Bone);
         meter = new Meter(panel, 270, 47, 198, 10);
@@ -192,8 +192,7 @@ internal sealed class Dialog
         // Skips fitting when the conversion gives no positive size, keeping the last placement.
         if (screen.x <= 0 || screen.y <= 0)
             return;
-        var inventory = gui.m_playerGrid.m_gridRoot;
-        inventory.GetWorldCorners(corners);
+        gui.m_playerGrid.m_gridRoot.GetWorldCorners(corners);
         var right = parent.InverseTransformPoint(corners[2]).x - low.x + 98f;
         var top = high.y - parent.InverseTransformPoint(corners[0]).y + 22f;
         var info = 0f;
@@ -205,7 +204,7 @@ internal sealed class Dialog
         var layout = new InventoryLayout(
             screen.x, screen.y, right, top, info, gui.m_crafting.rect.width);
         root.localScale = Vector3.one * layout.Scale;
-        root.localPosition = new Vector3(high.x - 40f, high.y - layout.Top, 0);
+        root.localPosition = new Vector3(high.x - InventoryLayout.Margin, high.y - layout.Top, 0);
     }
 
     /// <summary>
@@ -324,7 +323,7 @@ internal sealed class Dialog
     }
 
     /// <summary>
-    /// pending is true when the friend's pending flag differs from the one last stored, and changed
+    /// pendingChanged is true when the friend's pending flag differs from the one last stored, and changed
     /// is what Observe reports. A call with neither and without opening does nothing. On a change
     /// the snapshot is reread; on a pending flip alone the inventory page is told. The status
     /// shows, in this order: waiting (with the provisional text from Execute when given), a remote
@@ -335,10 +334,10 @@ internal sealed class Dialog
         var shared = Friend;
         if (shared is null)
             return;
-        var pending = Waiting != shared.Pending;
+        var pendingChanged = Waiting != shared.Pending;
         var changed = stock.Observe(
             shared.Revision, shared.Pending, Time.frameCount);
-        if (!changed && !pending && !opening)
+        if (!changed && !pendingChanged && !opening)
             return;
         // While waiting, Refresh, the tabs and the non-inventory page's CanvasGroup are disabled.
         refreshButton.interactable = !Waiting;
@@ -356,7 +355,7 @@ internal sealed class Dialog
             if (!root)
                 return;
         }
-        else if (pending)
+        else if (pendingChanged)
             (pages[tab] as InventoryPage)?.PendingChanged();
         if (Waiting)
             Notice(string.IsNullOrEmpty(provisional)
@@ -395,10 +394,10 @@ internal sealed class Dialog
             SetButton(tabs[i], titles[i], true, i == tab);
         if (pages[tab] is null)
         {
-            var page = Box(panel, "Page" + tab, 26, 127, 656, 604);
+            var pageRoot = Box(panel, "Page" + tab, 26, 127, 656, 604);
             if (tab != 0 && Friend is not null)
-                page.gameObject.AddComponent<CanvasGroup>();
-            pages[tab] = tab == 0 ? new InventoryPage(this, page) : new ModulePage(this, page);
+                pageRoot.gameObject.AddComponent<CanvasGroup>();
+            pages[tab] = tab == 0 ? new InventoryPage(this, pageRoot) : new ModulePage(this, pageRoot);
         }
         pages[tab].Root.gameObject.SetActive(true);
         // The first shared display goes through PollFriend with opening set, so button states and

@@ -25,7 +25,7 @@ namespace RunicStorage.UI {
       AccessTools.FieldRefAccess<InventoryGui, int>("m_dragAmount");
     static readonly AccessTools.FieldRef<InventoryGui, string> SplitInput =
       AccessTools.FieldRefAccess<InventoryGui, string>("m_splitInput");
-    static readonly Action<InventoryGui, ItemDrop.ItemData, Inventory, int> Drag =
+    static readonly Action<InventoryGui, ItemDrop.ItemData, Inventory, int> SetupDragItem =
       AccessTools.MethodDelegate<Action<InventoryGui, ItemDrop.ItemData, Inventory,
         int>>(AccessTools.Method(typeof(InventoryGui), "SetupDragItem"));
 
@@ -36,21 +36,21 @@ namespace RunicStorage.UI {
     internal static void Install(Harmony patcher) {
       // Throws MissingMethodException when the game lacks a method, so a missing target stops
       // Install instead of leaving that patch unapplied.
-      void post(string method, string prefix, string postfix = null) {
+      void patch(string method, string prefix, string postfix = null) {
         MethodInfo original = AccessTools.Method(typeof(InventoryGui), method)
           ?? throw new MissingMethodException(method);
         patcher.Patch(original,
           prefix == null ? null : new HarmonyMethod(typeof(InventoryBridge), prefix),
           postfix == null ? null : new HarmonyMethod(typeof(InventoryBridge), postfix));
       }
-      post("OnSelectedItem", "Select", null);
-      post("OnDropOutside", "Outside", null);
-      post("OnRightClickItem", "Right", null);
-      post("OnSplitOk", "Accept", null);
-      post("HideSplitDialog", null, "Dismiss");
-      post("Update", "Update", null);
-      post("Hide", null, "Hidden");
-      post("OnCraftPressed", "CanCraft", null);
+      patch("OnSelectedItem", "Select", null);
+      patch("OnDropOutside", "Outside", null);
+      patch("OnRightClickItem", "Right", null);
+      patch("OnSplitOk", "Accept", null);
+      patch("HideSplitDialog", null, "Dismiss");
+      patch("Update", "Update", null);
+      patch("Hide", null, "Hidden");
+      patch("OnCraftPressed", "CanCraft", null);
       // While the storage inventory page is open, the stock inventory hints give way to the container hints.
       patcher.Patch(AccessTools.Method(typeof(KeyHints), "DisableAllExcept", new[] { typeof(GameObject) }),
         prefix: new HarmonyMethod(typeof(InventoryBridge), "ChestHints"));
@@ -143,7 +143,7 @@ namespace RunicStorage.UI {
 
     // Ends the held drag.
     internal static void ClearDrag() {
-      if (Dragged != null) Drag(InventoryGui.instance, null, null, 1);
+      if (Dragged != null) SetupDragItem(InventoryGui.instance, null, null, 1);
     }
 
     // Ends the held drag and hands over its item only when it came from bag.

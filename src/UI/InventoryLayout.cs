@@ -22,7 +22,7 @@ namespace RunicStorage.UI {
       float below = Math.Max(Margin, infoBottom + 30f);
       float vertical = Math.Max(1f, height - Margin - below);
       float craft = Math.Min(1f,
-        (craftingWidth > 0f ? craftingWidth : 570f) / 708f);
+        (craftingWidth > 0f ? craftingWidth : 570f) / Width);
       float beside = Math.Min(span, width - Margin - playerRight - 26f);
       float under = Math.Min(vertical, height - Margin - playerBottom - 26f);
       float besideScale = Math.Min(craft, Math.Min(beside / Width, vertical / Height));

@@ -190,9 +190,8 @@ internal sealed class ModulePage : Page
                 have + " / " + need.Value, false,
                 have >= need.Value ? Controls.Good : Controls.Bad);
         }, "", false);
-        string requiredStation = next == null ? "" : StationName(next.Station);
         station.text = next == null ? ""
-            : requiredStation + (choice.StationPresent
+            : StationName(next.Station) + (choice.StationPresent
                 ? T(" in Reichweite", " in range")
                 : T(" fehlt", " required"));
         station.color = choice.StationPresent ? Controls.Good : Controls.Bad;
@@ -226,9 +225,9 @@ internal sealed class ModulePage : Page
         // The localized name of the station prefab's CraftingStation is preferred. Without a
         // scene, prefab or name, two keys get fixed names and any other key is shown raw.
         var prefab = ZNetScene.instance ? ZNetScene.instance.GetPrefab(key) : null;
-        var prefabComponent = prefab ? prefab.GetComponent<CraftingStation>() : null;
-        if (prefabComponent && !string.IsNullOrEmpty(prefabComponent.m_name))
-            return Local(prefabComponent.m_name);
+        var craftingStation = prefab ? prefab.GetComponent<CraftingStation>() : null;
+        if (craftingStation && !string.IsNullOrEmpty(craftingStation.m_name))
+            return Local(craftingStation.m_name);
         return key == "forge"
             ? T("Schmiede", "Forge")
             : key == "blackforge" ? T("Schwarze Schmiede", "Black forge") : key;

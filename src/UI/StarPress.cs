@@ -16,7 +16,7 @@ internal readonly struct StarPress
     private readonly string key;
     private readonly ItemDrop.ItemData item;
     private readonly int x, y, pointer;
-    private readonly bool before;
+    private readonly bool wasPinned;
 
     internal StarPress(PinBook pins, string prefab, ItemDrop.ItemData source, int pointerId)
     {
@@ -28,7 +28,7 @@ internal readonly struct StarPress
         pointer = pointerId;
         // Keeping the pin state seen at press time lets Matches reject a release once that
         // prefab's pin has already changed.
-        before = pins.Contains(prefab);
+        wasPinned = pins.Contains(prefab);
     }
 
     /// <summary>
@@ -40,5 +40,5 @@ internal readonly struct StarPress
         pointer == pointerId && ReferenceEquals(item, current) &&
         current.m_gridPos.x == x && current.m_gridPos.y == y && current.m_stack > 0 &&
         !string.IsNullOrEmpty(key) && string.Equals(key, prefab, System.StringComparison.Ordinal) &&
-        pins.Contains(key) == before;
+        pins.Contains(key) == wasPinned;
 }
