@@ -139,14 +139,14 @@ static class NativeItems
     {
         // The fixed width of 32 and the "$rs_module" name are what StackLimit recognises as a
         // module inventory.
-        var inventory = new Inventory("$rs_module", null, 32, rows);
+        var inventory = new Inventory("$rs_module", null, Core.ModuleFormat.Width, rows);
         var package = new ZPackage(data.Native);
         // A second reader over the same bytes scans the item records first, so each can be checked
         // before the native load fills the inventory.
         var scanner = new ZPackage(data.Native);
         var version = (Version.Item)scanner.ReadInt();
         int itemCount = scanner.ReadUShort();
-        var prefabs = new ItemDrop.ItemData[itemCount];
+        var scanned = new ItemDrop.ItemData[itemCount];
         for (int i = 0; i < itemCount; i++)
         {
             var (hash, item) = ItemDrop.ItemData.Load(scanner, version);
@@ -155,7 +155,7 @@ static class NativeItems
             // for example a saved 100 when the prefab now allows only 50.
             if (item.m_dropPrefab == null || item.m_stack < 1 || item.m_stack > item.m_dropPrefab.GetComponent<ItemDrop>().m_itemData.m_shared.m_maxStackSize)
                 throw new InvalidDataException("A prefab is missing or its stack limit has changed.");
-            prefabs[i] = item;
+            scanned[i] = item;
         }
         inventory.Load(package);
         var loaded = inventory.GetAllItems();
@@ -166,7 +166,7 @@ static class NativeItems
         for (int i = 0; i < loaded.Count; i++)
         {
             // Items are compared by index, so the native load must keep the saved order.
-            if (!Matches(prefabs[i], loaded[i]) || Math.Abs(loaded[i].m_durability - data.Durability[i]) > 0.02f)
+            if (!Matches(scanned[i], loaded[i]) || Math.Abs(loaded[i].m_durability - data.Durability[i]) > 0.02f)
                 throw new InvalidDataException("Native load changed item data or order.");
             loaded[i].m_durability = data.Durability[i];
         }
@@ -213,7 +213,7 @@ static class NativeItems
     static int StackLimit(Inventory target)
     {
         if (target.GetName() != "$rs_module") return int.MaxValue;
-        if (target.GetWidth() != 32) throw new InvalidDataException("Invalid shrine width.");
+        if (target.GetWidth() != Core.ModuleFormat.Width) throw new InvalidDataException("Invalid shrine width.");
         int slots = checked(target.GetWidth() * target.GetHeight());
         foreach (var tier in Core.Rules.Tiers) if (tier.BackingSlots == slots) return tier.Slots;
         throw new InvalidDataException("Invalid shrine dimensions.");
@@ -249,9 +249,9 @@ static class NativeItems
                     existing.m_gridPos.x < 0 || existing.m_gridPos.x >= target.GetWidth()) continue;
                 int room = Math.Min(ushort.MaxValue, existing.m_shared.m_maxStackSize) - existing.m_stack;
                 if (room <= 0 || !Compatible(item, existing)) continue;
-                int moved = Math.Min(remaining, room);
-                existing.m_stack += moved;
-                remaining -= moved;
+                int added = Math.Min(remaining, room);
+                existing.m_stack += added;
+                remaining -= added;
             }
             if (remaining == 0) break;
         }
@@ -292,10 +292,10 @@ static class NativeItems
         }
         // The item is removed directly from the source list when fully moved, so no change
         // callback fires here.
-        int moved2 = amount - remaining;
-        if (moved2 == item.m_stack) source.GetAllItems().Remove(item);
-        else item.m_stack -= moved2;
-        return moved2;
+        int moved = amount - remaining;
+        if (moved == item.m_stack) source.GetAllItems().Remove(item);
+        else item.m_stack -= moved;
+        return moved;
     }
 
     /// <summary>
@@ -402,7 +402,7 @@ internal sealed class BeforeImage
         values = new ItemDrop.ItemData[originals.Length];
         if (paged)
         {
-            slots = new ItemDrop.ItemData[height * 32];
+            slots = new ItemDrop.ItemData[height * Core.ModuleFormat.Width];
             pageCounts = new int[Core.ModulePages.CountFor(Core.Rules.Tiers.Count)];
         }
         // Reuse a clone from the previous checkpoint of the same inventory when it still matches.
@@ -410,7 +410,7 @@ internal sealed class BeforeImage
         for (int i = 0; i < originals.Length; i++)
         {
             var item = originals[i];
-            int slot = item.m_gridPos.y * 32 + item.m_gridPos.x;
+            int slot = item.m_gridPos.y * Core.ModuleFormat.Width + item.m_gridPos.x;
             ItemDrop.ItemData? source = cloneSource is not null && slot >= 0 && slot < cloneSource.Length ? cloneSource[slot] : null;
             // An unchanged item reuses the previous checkpoint's clone when the shared data
             // reference and all compared values still match. Otherwise it is cloned again.
@@ -442,7 +442,7 @@ internal sealed class BeforeImage
         uint dirty = 0;
         foreach (var item in Inventory.GetAllItems())
         {
-            int slot = item.m_gridPos.y * 32 + item.m_gridPos.x;
+            int slot = item.m_gridPos.y * Core.ModuleFormat.Width + item.m_gridPos.x;
             int page = Core.ModulePages.Page(item.m_gridPos.y);
             // Each live item uses up one count of its page and must equal the clone recorded for
             // its cell. Otherwise its page is marked dirty.
@@ -543,7 +543,7 @@ static class PageStorage
     /// <summary>
     /// The height is the tier's backing slots divided by the fixed width of 32.
     /// </summary>
-    public static Inventory Empty(int tier) => new("$rs_module", null, 32, Core.Rules.GetTier(tier).BackingSlots / 32);
+    public static Inventory Empty(int tier) => new("$rs_module", null, Core.ModuleFormat.Width, Core.Rules.GetTier(tier).BackingSlots / Core.ModuleFormat.Width);
 
     public static Core.ModulePages Encode(Inventory inventory, int tier,
         Core.ModulePages previous, BeforeImage checkpoint)

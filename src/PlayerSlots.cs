@@ -37,18 +37,18 @@ namespace RunicStorage
                     visible = null;
                     Type api = assembly.GetType("EquipmentAndQuickSlots.API");
                     if (api == null) return 0;
-                    Func<int> mine = Getter(api, "GetVisibleRows");
-                    Func<int> height = Getter(api, "GetFullHeight");
-                    if (mine == null || height == null) return 0;
-                    visible = mine;
-                    full = height;
+                    Func<int> visibleRows = Getter(api, "GetVisibleRows");
+                    Func<int> fullHeight = Getter(api, "GetFullHeight");
+                    if (visibleRows == null || fullHeight == null) return 0;
+                    visible = visibleRows;
+                    full = fullHeight;
                 }
                 if (visible == null || full == null) return 0;
-                int rows_ = visible();
+                int reported = visible();
                 // Accepted only in 1..rows, and below rows only when the add-on's full height
                 // matches this inventory; e.g. height 6, visible 4, full 6 gives 4, while full 7
                 // gives 0.
-                return rows_ > 0 && rows_ <= rows && (rows_ == rows || full() == rows) ? rows_ : 0;
+                return reported > 0 && reported <= rows && (reported == rows || full() == rows) ? reported : 0;
             }
             catch (Exception) { return 0; }
         }

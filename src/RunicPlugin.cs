@@ -291,7 +291,7 @@ namespace RunicStorage
     /// </summary>
     internal sealed class CharacterHandoff
     {
-        readonly string bind; readonly string prefix; long actor; bool fromDisk;
+        readonly string path; readonly string prefix; long actor; bool fromDisk;
         internal bool Unreadable { get; private set; }
         /// <summary>
         /// True only while a record names some other nonzero player.
@@ -304,7 +304,7 @@ namespace RunicStorage
             if (string.IsNullOrEmpty(config) || !Guid.TryParseExact(core, "N", out var id))
                 throw new ArgumentException("Invalid local receipt key");
             var stem = world.ToString(CultureInfo.InvariantCulture) + "-" + id.ToString("N");
-            bind = Path.Combine(config, "RunicStorage", "checks", stem + ".pending");
+            path = Path.Combine(config, "RunicStorage", "checks", stem + ".pending");
             prefix = "RunicStorage 1 " + stem + " ";
             try
             {
@@ -349,13 +349,12 @@ namespace RunicStorage
         }
         byte[] Read()
         {
-            using var stream = new FileStream(bind, FileMode.Open, FileAccess.Read, FileShare.Read);
+            using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
             // Records larger than 160 bytes are treated as read failures, so the caller marks them
             // Unreadable.
             if (stream.Length > 160) throw new IOException("Invalid verification record");
             using var reader = new BinaryReader(stream);
-            var bytes = reader.ReadBytes((int)stream.Length);
-            return bytes;
+            return reader.ReadBytes((int)stream.Length);
         }
         internal bool Matches(long player, string worldMark, string playerMark)
         {
@@ -366,7 +365,7 @@ namespace RunicStorage
             if (!fromDisk) return true;
             // The file is read again and must match this player's record before it is deleted.
             // Only then is actor cleared, so a new Reserve can run.
-            try { if (!Equal(Read(), Record(player))) { Unreadable = true; return false; } File.Delete(bind); fromDisk = false; actor = 0; return true; }
+            try { if (!Equal(Read(), Record(player))) { Unreadable = true; return false; } File.Delete(path); fromDisk = false; actor = 0; return true; }
             catch (IOException) { Unreadable = true; return false; }
             catch (UnauthorizedAccessException) { Unreadable = true; return false; }
         }
@@ -377,11 +376,11 @@ namespace RunicStorage
             if (Unreadable || fromDisk || player == 0 || RequiresOther(player))
                 throw new InvalidOperationException("The preceding character transfer needs verification.");
             if (actor == player) return;
-            Directory.CreateDirectory(Path.GetDirectoryName(bind));
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
             var payload = Record(player);
             // CreateNew throws if the file already exists, so an earlier record is never
             // overwritten. Flush(true) forces the bytes to disk.
-            using (var stream = new FileStream(bind, FileMode.CreateNew, FileAccess.Write, FileShare.None))
+            using (var stream = new FileStream(path, FileMode.CreateNew, FileAccess.Write, FileShare.None))
             {
                 stream.Write(payload, 0, payload.Length);
                 stream.Flush(true);
@@ -400,13 +399,13 @@ namespace RunicStorage
         /// </summary>
         internal string Get(ItemDrop.ItemData item)
         {
-            var obj = item?.m_dropPrefab;
+            var prefab = item?.m_dropPrefab;
             // The pattern "is null" skips Unity's overloaded null check, so a destroyed object
             // that is still referenced is looked up as usual.
-            if (obj is null) return "";
+            if (prefab is null) return "";
             // Each drop prefab object is resolved through NativeItems.Prefab once and then served
             // from the cache until Clear runs.
-            if (!names.TryGetValue(obj, out var value)) names.Add(obj, value = NativeItems.Prefab(item));
+            if (!names.TryGetValue(prefab, out var value)) names.Add(prefab, value = NativeItems.Prefab(item));
             return value;
         }
         readonly Dictionary<GameObject, string> names = new(ByReference);

@@ -96,14 +96,14 @@ namespace RunicStorage
             expired.Clear();
             // Caches of inventories no longer shown are gathered first and then removed, since a
             // dictionary cannot be changed while it is being enumerated.
-            foreach (Inventory snapshot in displayed.Keys)
+            foreach (Inventory inventory in displayed.Keys)
             {
                 bool visible = false;
                 for (int i = 0; i < inventories.Count; i++)
-                    visible |= ReferenceEquals(inventories[i], snapshot);
-                if (!visible) expired.Add(snapshot);
+                    visible |= ReferenceEquals(inventories[i], inventory);
+                if (!visible) expired.Add(inventory);
             }
-            foreach (Inventory snapshot in expired) displayed.Remove(snapshot);
+            foreach (Inventory inventory in expired) displayed.Remove(inventory);
         }
 
         internal bool TryGet(string id, out Entry entry)
@@ -132,7 +132,7 @@ namespace RunicStorage
             // position.
             Dictionary<int, int> atPosition = new(currentItems.Count);
             for (int i = 0; i < currentItems.Count; i++)
-                atPosition.Add(currentItems[i].m_gridPos.y * 32 + currentItems[i].m_gridPos.x, i);
+                atPosition.Add(currentItems[i].m_gridPos.y * Core.ModuleFormat.Width + currentItems[i].m_gridPos.x, i);
             // Only module rows are rebound; local rows are never touched.
             for (int i = LocalCount; i < entries.Count; i++)
             {
@@ -141,18 +141,18 @@ namespace RunicStorage
                 // from it, and only those still valid.
                 if (!ReferenceEquals(row.AbsentFrom ?? row.Source, previous) || !row.Valid) continue;
                 Vector2i p = row.Original.m_gridPos;
-                if (!atPosition.TryGetValue(p.y * 32 + p.x, out int index))
+                if (!atPosition.TryGetValue(p.y * Core.ModuleFormat.Width + p.x, out int index))
                     entries[i] = row.Removed(current.Inventory);
                 else if (row.AbsentFrom == null)
                 {
-                    ItemDrop.ItemData moved = currentItems[index];
+                    ItemDrop.ItemData replacement = currentItems[index];
                     // Rebinds only when the item at that position is compatible with the original
                     // and matches the new checkpoint; otherwise the row keeps pointing at the old
                     // inventory.
-                    if (moved.m_gridPos.x == p.x && moved.m_gridPos.y == p.y &&
-                        NativeItems.Compatible(row.Original, moved) &&
-                        current.Matches(index, moved))
-                        entries[i] = new Entry(current, index, moved, row.Prefab);
+                    if (replacement.m_gridPos.x == p.x && replacement.m_gridPos.y == p.y &&
+                        NativeItems.Compatible(row.Original, replacement) &&
+                        current.Matches(index, replacement))
+                        entries[i] = new Entry(current, index, replacement, row.Prefab);
                 }
             }
         }
@@ -161,27 +161,27 @@ namespace RunicStorage
             int visibleRows, Func<ItemDrop.ItemData, bool> protectedItem = null,
             Func<ItemDrop.ItemData, string> resolveName = null)
         {
-            Inventory items = checkpoint.Inventory;
+            Inventory inventory = checkpoint.Inventory;
             bool local = moduleId == null;
-            int width = items.GetWidth();
+            int width = inventory.GetWidth();
             ItemDrop.ItemData[] cache = null;
             if (!local)
             {
                 // One cache slot per y*32+x position over the full height; checked guards the
                 // multiplication.
-                int slots = checked(items.GetHeight() * 32);
+                int slots = checked(inventory.GetHeight() * Core.ModuleFormat.Width);
                 // Array.Resize creates the array when none exists and keeps existing clones when
                 // the size changes.
-                if (!displayed.TryGetValue(items, out cache) || cache.Length != slots)
+                if (!displayed.TryGetValue(inventory, out cache) || cache.Length != slots)
                 {
                     Array.Resize(ref cache, slots);
-                    displayed[items] = cache;
+                    displayed[inventory] = cache;
                 }
             }
-            List<ItemDrop.ItemData> collection = items.GetAllItems();
-            for (int index = 0; index < collection.Count; index++)
+            List<ItemDrop.ItemData> items = inventory.GetAllItems();
+            for (int index = 0; index < items.Count; index++)
             {
-                ItemDrop.ItemData item = collection[index];
+                ItemDrop.ItemData item = items[index];
                 // Items outside the grid width or the visible rows get no row and no ID.
                 if (item.m_gridPos.y < 0 || item.m_gridPos.y >= visibleRows || item.m_gridPos.x < 0 || item.m_gridPos.x >= width) continue;
                 string prefab = resolveName == null ? names.Get(item) : resolveName(item);
@@ -197,7 +197,7 @@ namespace RunicStorage
                 }
                 else
                 {
-                    int slot = item.m_gridPos.y * 32 + item.m_gridPos.x;
+                    int slot = item.m_gridPos.y * Core.ModuleFormat.Width + item.m_gridPos.x;
                     shown = cache[slot];
                     // Reuses the cached clone only if it shares the item's shared data, has custom
                     // data and still matches; otherwise it caches a fresh clone.

@@ -123,7 +123,7 @@ namespace RunicStorage {
         // height equal to the tier's backing slots; for example, 64 backing slots require height
         // 2.
         if(!Node.Valid||!CanWrite(Node)||Node.Revision!=revision||Node.Tier<tier||Node.Tier>tier+1
-          ||Node.Items.GetWidth()!=32||Node.Items.GetHeight()*32!=Rules.GetTier(Node.Tier).BackingSlots
+          ||Node.Items.GetWidth()!=ModuleFormat.Width||Node.Items.GetHeight()*ModuleFormat.Width!=Rules.GetTier(Node.Tier).BackingSlots
           ||!Rules.GetTier(Node.Tier).AllowsStackCount(Before.StackCount,Node.Items.NrOfItems())
           ||!Stored(Node,original))throw new InvalidDataException("Stale module, invalid upgrade or owner changed.");
         // Returns false for an untouched module, so it is neither committed nor submitted.
@@ -201,8 +201,8 @@ namespace RunicStorage {
           foreach(var c in dirty)c.Commit(core);
           if(!NativeItems.NotifyCommitted(dirty.Select(c=>c.Result).ToArray(),undo,revert))return false;
           // Resolves a third time after notifications, to catch changes made while they ran.
-          var finalq=Resolve(player,position,coreId);
-          if(finalq==null||!ReferenceEquals(finalq.View,network.View)||!network.Inventories.SequenceEqual(finalq.Inventories)
+          var final=Resolve(player,position,coreId);
+          if(final==null||!ReferenceEquals(final.View,network.View)||!network.Inventories.SequenceEqual(final.Inventories)
              ||(undo!=null&&!BackpackBinding.Matches(player,undo.Inventory)))return false;
           foreach(var c in changes)if(!c.Committed(core))return false;
           if(dirty.Length!=0&&!Duo.Submit(core,position,revert,dirty.Select(c=>c.Node).ToArray()))return false;
@@ -219,7 +219,7 @@ namespace RunicStorage {
           if(actor!=null)Restore(()=>{if(actor.Changed())actor.Restore();
             // Equip flag is cleared before EquipItem, and any item that cannot be equipped again
             // becomes a recovery error.
-            BackpackBinding.Restore(player,actor.Inventory);foreach(var it in equipped)if(!player.IsItemEquiped(it)){it.m_equipped=false;if(!player.EquipItem(it,false))throw new IOException("Could not restore equipped item.");}},ref errors);
+            BackpackBinding.Restore(player,actor.Inventory);foreach(var item in equipped)if(!player.IsItemEquiped(item)){item.m_equipped=false;if(!player.EquipItem(item,false))throw new IOException("Could not restore equipped item.");}},ref errors);
           if(rollback!=null)Restore(rollback,ref errors);
           foreach(var c in changes)Restore(c.NotifyRestored,ref errors);
           if(actor!=null){

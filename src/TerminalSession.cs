@@ -142,7 +142,7 @@ internal sealed class TerminalSession : ITerminal, IWithdrawal
         if (network is null) return Failed();
         // Each module's revision, tier and stack-inclusive item count are recorded before the
         // work, so the effects after commit can tell which modules changed and how.
-        var before = network.Inventories.Select(StorageService.Module).Select(node => (node, node.Revision, node.Tier, node.Items.NrOfItemsIncludingStacks())).ToArray();
+        var before = network.Inventories.Select(StorageService.Module).Select(node => (node, node.Revision, node.Tier, Count: node.Items.NrOfItemsIncludingStacks())).ToArray();
         // Validity is checked both before and after the work, so a work step that leaves the
         // terminal outside the network does not commit.
         bool committed = storage.Atomic(player, terminal.transform.position, coreId, includePlayer, inventories => IsValid && work(inventories) && IsValid);
@@ -153,10 +153,10 @@ internal sealed class TerminalSession : ITerminal, IWithdrawal
                 // At most four changed modules get an effect. A changed tier casts Upgrade;
                 // otherwise, for player changes, a higher item count than before casts Deposit and
                 // any other change casts Withdraw.
-                foreach (var node in before.Where(x => x.node.Revision != x.Revision).Take(4))
+                foreach (var change in before.Where(x => x.node.Revision != x.Revision).Take(4))
                 {
-                    if (node.node.Tier != node.Tier) RunicStorage.Runes.Cast(Spell.Upgrade, node.node);
-                    else if (includePlayer) RunicStorage.Runes.Cast(node.node.Items.NrOfItemsIncludingStacks() > node.Item4 ? Spell.Deposit : Spell.Withdraw, node.node);
+                    if (change.node.Tier != change.Tier) RunicStorage.Runes.Cast(Spell.Upgrade, change.node);
+                    else if (includePlayer) RunicStorage.Runes.Cast(change.node.Items.NrOfItemsIncludingStacks() > change.Count ? Spell.Deposit : Spell.Withdraw, change.node);
                 }
                 if (before.Any(x => x.node.Revision != x.Revision)) RunicStorage.Runes.Cast(Spell.Wake, terminal);
             });
@@ -248,7 +248,7 @@ internal sealed class TerminalSession : ITerminal, IWithdrawal
                 return false;
             // Cost is paid before the grid grows; the new height is the next tier's backing slots
             // divided by 32, and the level is written last.
-            module.Items.SetHeight(next.BackingSlots / 32);
+            module.Items.SetHeight(next.BackingSlots / Core.ModuleFormat.Width);
             module.Tier = next.Level;
             return true;
         }, Words.Text("Modul verbessert.", "Module upgraded."));
@@ -270,19 +270,19 @@ internal static class WardAccess
     internal static bool Allows(long playerId, Vector3 position)
     {
         if (playerId == 0 || Areas?.GetValue(null) is not List<PrivateArea> areas) return false;
-        foreach (PrivateArea a in areas)
+        foreach (PrivateArea ward in areas)
         {
             // Only wards whose radius covers the position on the XZ plane count, ignoring height;
             // for example a ward with radius 10 at a horizontal distance of 12 is skipped.
-            if (!a || Utils.DistanceXZ(a.transform.position, position) >= a.m_radius) continue;
-            ZNetView view = ViewOf(a);
-            Piece piece = PieceOf(a);
+            if (!ward || Utils.DistanceXZ(ward.transform.position, position) >= ward.m_radius) continue;
+            ZNetView view = ViewOf(ward);
+            Piece piece = PieceOf(ward);
             // A covering ward whose network view or piece is missing refuses the request outright
             // rather than being skipped.
             if (!view || !view.IsValid() || !piece) return false;
             // An enabled covering ward refuses unless the player created it or is permitted on it;
             // disabled wards never refuse.
-            if (view.GetZDO().GetBool(ZDOVars.s_enabled) && piece.GetCreator() != playerId && !Permitted(a, playerId)) return false;
+            if (view.GetZDO().GetBool(ZDOVars.s_enabled) && piece.GetCreator() != playerId && !Permitted(ward, playerId)) return false;
         }
         return true;
     }
@@ -364,7 +364,7 @@ internal static class Withdrawal
     /// <summary>
     /// The per-stack limit is the item's max stack size capped at 65535; a max of 100 gives 100.
     /// </summary>
-    private static int Limit(ItemDrop.ItemData item) => Math.Min(65535, item.m_shared.m_maxStackSize);
+    private static int Limit(ItemDrop.ItemData item) => Math.Min(ushort.MaxValue, item.m_shared.m_maxStackSize);
     private static bool CanReceive(Inventory local, int rows, ItemDrop.ItemData item)
     {
         // Capacity covers only the visible rows; with width 8 and 4 rows it is 32.
