@@ -67,7 +67,7 @@ namespace RunicStorage
                 : node.Kind == NodeKind.Terminal ? new Vector3(0f, 1.068f, -0.108f) : new Vector3(0f, 0.94f, 0f));
         }
 
-        internal static void Cast(Spell kind, RunicNode node, RunicNode from = null, bool idle = false)
+        internal static void Cast(Spell spell, RunicNode node, RunicNode from = null, bool idle = false)
         {
             // Only one idle instance exists at a time; further idle requests are ignored while it
             // is alive.
@@ -111,7 +111,7 @@ namespace RunicStorage
                 go.transform.position = Focus(node);
                 var fx = go.AddComponent<Runes>();
                 fx.target = node;
-                fx.spell = kind;
+                fx.spell = spell;
                 fx.start = Time.time;
                 // Offset from this node back to the source node; only Link uses it, and it is zero
                 // when no source is given.
@@ -119,8 +119,8 @@ namespace RunicStorage
                 // Link lasts longer with distance: 0.65 + d/26 s, clamped to 0.7–1.9 s, so d = 10
                 // gives about 1.03 s and d = 40 hits the 1.9 cap. Upgrade lasts 1.65 s and every
                 // other spell 0.85 s.
-                fx.duration = kind == Spell.Upgrade ? 1.65f
-                    : kind == Spell.Link ? Mathf.Clamp(0.65f + fx.delta.magnitude / 26f, 0.7f, 1.9f) : 0.85f;
+                fx.duration = spell == Spell.Upgrade ? 1.65f
+                    : spell == Spell.Link ? Mathf.Clamp(0.65f + fx.delta.magnitude / 26f, 0.7f, 1.9f) : 0.85f;
                 fx.tint = node.Kind == NodeKind.Terminal ? Iris : Sea;
                 // Captured once at cast time; only renderers active then are glowed.
                 fx.surfaces = node.GetComponentsInChildren<MeshRenderer>(false);
@@ -209,12 +209,12 @@ namespace RunicStorage
             // Glow rises linearly to 1 at the peak and falls to zero 1/4.5 ≈ 0.22 of progress away
             // from it; e.g. Deposit at progress 0.8 gives 1 − 0.11 × 4.5 = 0.505, so energy about
             // 0.43.
-            float responseTime = Mathf.Clamp01(1f - Mathf.Abs(progress - peak) * 4.5f);
+            float pulse = Mathf.Clamp01(1f - Mathf.Abs(progress - peak) * 4.5f);
             // Past the pulse, a lit effect with no other lit effect on the node writes zero once.
             // If another effect still lights the node, only the flag is dropped, so that glow is
             // not overwritten.
-            if (responseTime > 0f || (lit && !OtherPulse()))
-                Illuminate(responseTime * (spell == Spell.Upgrade ? 0.68f : 0.85f));
+            if (pulse > 0f || (lit && !OtherPulse()))
+                Illuminate(pulse * (spell == Spell.Upgrade ? 0.68f : 0.85f));
             else lit = false;
             // Upgrade and Link have their own drawings; every other spell, Deposit and Wake
             // included, uses Gather.
@@ -244,32 +244,32 @@ namespace RunicStorage
                 // gives 0.5.
                 float fade = Mathf.Clamp01((100f - sqr) / 55f);
                 // The node's anchor relative to this object, which is the mesh's local origin.
-                Vector3 follower = center - transform.position;
-                bool precious = node.Kind == NodeKind.Terminal;
+                Vector3 anchor = center - transform.position;
+                bool terminal = node.Kind == NodeKind.Terminal;
                 bool core = node.Kind == NodeKind.Core;
                 float radius = core ? 0.43f : 0.376f;
                 float time = Time.time * 0.72f + phase;
                 // Terminals get only tilted beads. Other nodes also get a bobbing wreath and,
                 // nearer than √58 ≈ 7.6 units, shards that reach full strength at squared distance
                 // 34.
-                if (!precious)
+                if (!terminal)
                 {
-                    follower.y += 0.016f * Mathf.Sin(Time.time * 1.61f - Mathf.PI * 0.5f);
-                    Wreath(follower, radius, time, fade, core, node.transform.right);
+                    anchor.y += 0.016f * Mathf.Sin(Time.time * 1.61f - Mathf.PI * 0.5f);
+                    Wreath(anchor, radius, time, fade, core, node.transform.right);
                     if (sqr < 58f)
-                        Splinters(follower, time, fade * Mathf.Clamp01((58f - sqr) / 24f), core);
+                        Splinters(anchor, time, fade * Mathf.Clamp01((58f - sqr) / 24f), core);
                 }
                 // Terminal beads ride an ellipse that turns with the node and leans back 31°.
-                Quaternion lean = precious ? node.transform.rotation * Quaternion.Euler(-31f, 0f, 0f) : Quaternion.identity;
-                for (int s = 0, beads = precious ? 4 : 8; s < beads; s++)
+                Quaternion lean = terminal ? node.transform.rotation * Quaternion.Euler(-31f, 0f, 0f) : Quaternion.identity;
+                for (int s = 0, beads = terminal ? 4 : 8; s < beads; s++)
                 {
                     float along = time * (1f + 0.075f * s) + s * 2.4f;
                     // Each bead climbs through a repeating 0–1 cycle, staggered per bead; its
                     // alpha, sin(π·cycle), fades it in and out.
                     float cycle = Mathf.Repeat(Time.time * 0.28f + phase + s * 0.38196f, 1f);
-                    Vector3 p = precious
-                        ? follower + lean * new Vector3(0.28f * Mathf.Cos(along), 0.015f + 0.18f * cycle, 0.19f * Mathf.Sin(along))
-                        : follower + Radial(along) * (radius * (0.72f + 0.19f * Mathf.Sin(s + time))) + Vector3.up * ((cycle - 0.5f) * (core ? 1.12f : 0.82f));
+                    Vector3 p = terminal
+                        ? anchor + lean * new Vector3(0.28f * Mathf.Cos(along), 0.015f + 0.18f * cycle, 0.19f * Mathf.Sin(along))
+                        : anchor + Radial(along) * (radius * (0.72f + 0.19f * Mathf.Sin(s + time))) + Vector3.up * ((cycle - 0.5f) * (core ? 1.12f : 0.82f));
                     Color hue = s % 3 == 0 ? Iris : s % 2 == 0 ? Ice : Sea;
                     Spark(p, 0.009f + 0.012f * cycle, Ink(hue, fade * Mathf.Sin(Mathf.PI * cycle) * 0.84f));
                 }
@@ -278,19 +278,19 @@ namespace RunicStorage
             }
         }
 
-        private void Wreath(Vector3 center, float radius, float phase, float fade, bool crystal, Vector3 side)
+        private void Wreath(Vector3 center, float radius, float phase, float fade, bool core, Vector3 side)
         {
             // A ring of 36 segments starts at phase, so the whole ring turns as phase grows. Each
             // segment is three stacked dashes: a faint wide halo, a middle stroke and a bright
             // thin core.
             const int steps = 36;
-            float tilt = crystal ? 0.034f : 0.055f;
+            float tilt = core ? 0.034f : 0.055f;
             Vector3 Point(float angle) => center + Radial(angle) * radius + Vector3.up * (Mathf.Sin(angle + phase * 0.52f) * tilt);
             // For non-core nodes, dims the ring where it runs across the node's right axis: |dot|
             // at or below 0.15 gives 0.05, rising to full strength from about 0.47.
             float Window(float angle)
             {
-                if (crystal) return 0.94f;
+                if (core) return 0.94f;
                 float pole = Mathf.Abs(Vector3.Dot(side, Radial(angle)));
                 return Mathf.SmoothStep(0.05f, 1f, Mathf.Clamp01((pole - 0.15f) * 3.1f));
             }
@@ -302,7 +302,7 @@ namespace RunicStorage
                 // Two bright lobes travel around the ring; away from them, non-core rings keep at
                 // least 18% through sweep.
                 float weave = 0.5f + 0.5f * Mathf.Cos(2f * angle - 3f * phase);
-                float sweep = crystal ? 1f : 0.18f + 0.82f * Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((weave - 0.07f) * 3.1f));
+                float sweep = core ? 1f : 0.18f + 0.82f * Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((weave - 0.07f) * 3.1f));
                 // Window is sampled at the segment's midpoint, half a step back from angle.
                 float alpha = (0.4f + 0.53f * weave) * fade * sweep * Window(angle - Mathf.PI / steps);
                 Color hue = Color.Lerp(Iris, Sea, weave);
@@ -315,26 +315,26 @@ namespace RunicStorage
             Spark(Point(phase + Mathf.PI), 0.020f, Ink(Iris, 0.90f * fade * Window(phase + Mathf.PI)));
         }
 
-        private void Splinters(Vector3 center, float phase, float fade, bool crystal)
+        private void Splinters(Vector3 center, float phase, float fade, bool core)
         {
             // Alternate shards orbit in opposite directions, above and below the rim. Each is a
             // double pyramid joining tip and tail to three side points, followed by a four-dash
             // fading trail.
-            int count = crystal ? 3 : 5;
+            int count = core ? 3 : 5;
             for (int i = 0; i < count; i++)
             {
                 float side = i % 2 == 0 ? 1f : -1f;
                 float angle = side * phase * (0.47f + i * 0.055f) + i * 2.39f;
-                float wander = (crystal ? 0.304f : 0.321f) + 0.014f * Mathf.Sin(angle * 3f + i);
+                float wander = (core ? 0.304f : 0.321f) + 0.014f * Mathf.Sin(angle * 3f + i);
                 Vector3 radial = Radial(angle), tangent = Radial(angle + Mathf.PI * 0.5f);
                 float rise = side * (0.124f + 0.063f * Mathf.Sin(angle * 2.1f + i));
                 Vector3 origin = center + radial * wander + Vector3.up * rise;
-                float scale = (crystal ? 0.054f : 0.046f) * (1f - 0.085f * i);
+                float scale = (core ? 0.054f : 0.046f) * (1f - 0.085f * i);
                 Vector3 axis = (Vector3.up + tangent * (0.4f * Mathf.Cos(angle * 2f)) + radial * 0.26f) * scale;
                 Vector3 tip = origin + axis * 1.08f, tail = origin - axis * 0.82f;
                 Vector3 across = origin + radial * scale * 0.48f;
-                Vector3 up = origin + tangent * scale * 0.58f - radial * scale * 0.22f;
-                Vector3 down = origin - tangent * scale * 0.44f - radial * scale * 0.33f;
+                Vector3 upper = origin + tangent * scale * 0.58f - radial * scale * 0.22f;
+                Vector3 lower = origin - tangent * scale * 0.44f - radial * scale * 0.33f;
                 Color fragment = side > 0f ? Iris : Sea;
                 Color deep = new Color(0.09f, 0.12f, 0.35f);
                 void Face(Vector3 x, Vector3 y, Color tint)
@@ -348,9 +348,9 @@ namespace RunicStorage
                         Triangle(tail, x, y, Ink(Color.Lerp(deep, tint, 0.27f), fade));
                 }
                 Color wedge = Color.Lerp(fragment, Ice, 0.29f + 0.19f * Mathf.Sin(phase + i));
-                Face(across, up, wedge);
-                Face(up, down, Color.Lerp(fragment, deep, 0.58f));
-                Face(down, across, fragment);
+                Face(across, upper, wedge);
+                Face(upper, lower, Color.Lerp(fragment, deep, 0.58f));
+                Face(lower, across, fragment);
                 Spark(tip, scale * 0.22f, Ink(Ice, 0.82f * fade));
                 Vector3 trailing = tail;
                 for (int t = 1; t <= 4; t++)

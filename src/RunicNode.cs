@@ -233,8 +233,7 @@ namespace RunicStorage
         public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
         public string GetHoverText()
         {
-            string bound = GetHoverName();
-            return Friends.Duo.Hint(this, bound);
+            return Friends.Duo.Hint(this, GetHoverName());
         }
 
         public bool Interact(Humanoid user, bool hold, bool alt)

@@ -118,7 +118,7 @@ namespace RunicStorage.Core
         /// </summary>
         public static ModuleFormat Decode(byte[] buffer)
         {
-            int body = buffer.Length - 32;
+            int body = buffer.Length - DigestBytes;
             if (buffer.Length > Limit || body < 23) { throw new InvalidDataException("Invalid module length."); }
             using (SHA256 sha = SHA256.Create())
             {
@@ -178,7 +178,7 @@ namespace RunicStorage.Core
         /// </summary>
         public const int Limit = 384 * 1024;
         const int Magic = 0x32534D52;
-        const int Digest = 32;
+        const int DigestBytes = 32;
         /// <summary>
         /// Header prefix: an int32 format tag, the tier byte and the int64 revision.
         /// </summary>
@@ -188,7 +188,7 @@ namespace RunicStorage.Core
         /// Manifest bytes: the prefix, one digest per page (all zero for an empty page), then a
         /// digest of everything before it. Tier 1 gives 13 + 2*32 = 77 bytes.
         /// </summary>
-        readonly byte[] header;
+        readonly byte[] manifest;
 
         /// <summary>
         /// Four rows of 32 make one 128-slot page, so row 9 lies on page 2.
@@ -219,9 +219,9 @@ namespace RunicStorage.Core
             Tier = tier;
             Revision = revision;
             this.pages = pages;
-            header = new byte[Prefix + (pages.Length + 1) * Digest];
-            int size = header.Length;
-            using (MemoryStream stream = new MemoryStream(header))
+            manifest = new byte[Prefix + (pages.Length + 1) * DigestBytes];
+            int size = manifest.Length;
+            using (MemoryStream stream = new MemoryStream(manifest))
             using (BinaryWriter writer = new BinaryWriter(stream))
             using (SHA256 sha = SHA256.Create())
             {
@@ -230,13 +230,13 @@ namespace RunicStorage.Core
                 {
                     if (page.Length > ModuleFormat.Limit) { throw new ModuleTooLargeException(); }
                     size += page.Length;
-                    writer.Write(page.Length == 0 ? new byte[Digest] : sha.ComputeHash(page));
+                    writer.Write(page.Length == 0 ? new byte[DigestBytes] : sha.ComputeHash(page));
                 }
-                writer.Write(sha.ComputeHash(header, 0, header.Length - Digest));
+                writer.Write(sha.ComputeHash(manifest, 0, manifest.Length - DigestBytes));
             }
             if (size > Limit) { throw new ModuleTooLargeException(); }
             Size = size;
-            Fingerprint = Convert.ToBase64String(header, header.Length - Digest, Digest);
+            Fingerprint = Convert.ToBase64String(manifest, manifest.Length - DigestBytes, DigestBytes);
         }
 
         public static ModulePages Empty() { return new ModulePages(1, 0, new[] { Array.Empty<byte>() }); }
@@ -283,9 +283,9 @@ namespace RunicStorage.Core
         {
             // 45 bytes is the smallest manifest (tier 1 is 77), so the tier byte can be read
             // safely. The exact length for that tier is checked next.
-            if (manifest.Length < Prefix + Digest || BitConverter.ToInt32(manifest, 0) != Magic) { throw new InvalidDataException("Unknown module format."); }
+            if (manifest.Length < Prefix + DigestBytes || BitConverter.ToInt32(manifest, 0) != Magic) { throw new InvalidDataException("Unknown module format."); }
             int tier = manifest[4];
-            if (tier < 1 || tier > Rules.Tiers.Count || manifest.Length != Prefix + (CountFor(tier) + 1) * Digest) { throw new InvalidDataException("Invalid module tier or manifest length."); }
+            if (tier < 1 || tier > Rules.Tiers.Count || manifest.Length != Prefix + (CountFor(tier) + 1) * DigestBytes) { throw new InvalidDataException("Invalid module tier or manifest length."); }
             byte[][] pages = new byte[CountFor(tier)][];
             for (int i = 0; i < pages.Length; i++)
             {
@@ -299,7 +299,7 @@ namespace RunicStorage.Core
             // Rebuilding the manifest from the fetched pages and comparing every byte catches any
             // page that is absent, altered or from another revision. It also catches any change to
             // the manifest itself.
-            if (!Equal(manifest, result.header)) { throw new InvalidDataException("Missing, stale or damaged module page."); }
+            if (!Equal(manifest, result.manifest)) { throw new InvalidDataException("Missing, stale or damaged module page."); }
             return result;
         }
 
@@ -316,7 +316,7 @@ namespace RunicStorage.Core
         {
             // Compares bytes only, without decoding or hashing. A null page from read counts as
             // empty.
-            if (!Equal(manifest, header)) { return false; }
+            if (!Equal(manifest, this.manifest)) { return false; }
             for (int i = 0; i < Count; i++) { if (!Equal(read(i), pages[i])) { return false; } }
             return true;
         }
@@ -335,7 +335,7 @@ namespace RunicStorage.Core
                 byte[] now = i < Count ? pages[i] : Array.Empty<byte>();
                 if (old != now && (old.Length != 0 || now.Length != 0)) { write(i, (byte[])now.Clone()); }
             }
-            publish((byte[])header.Clone());
+            publish((byte[])manifest.Clone());
         }
     }
 }

@@ -46,9 +46,9 @@ namespace RunicStorage.Core
         /// <summary>
         /// Each tier costs its metal plus two SurtlingCore.
         /// </summary>
-        static Tier T(int l, string n, int s, string station, string metal, int count)
+        static Tier T(int level, string name, int slots, string station, string metal, int count)
         {
-            return new Tier(l, n, s, station, new Dictionary<string, int>
+            return new Tier(level, name, slots, station, new Dictionary<string, int>
             {
                 [metal] = count, ["SurtlingCore"] = 2
             });
@@ -71,7 +71,7 @@ namespace RunicStorage.Core
         /// <summary>
         /// Sums the usable slots with overflow checking. Levels {1, 3} give 32 + 128 = 160.
         /// </summary>
-        public static int Capacity(IEnumerable<int> levels) { return levels.Aggregate(0, (total, l) => checked(total + GetTier(l).Slots)); }
+        public static int Capacity(IEnumerable<int> levels) { return levels.Aggregate(0, (total, level) => checked(total + GetTier(level).Slots)); }
         /// <summary>
         /// NaN fails the comparisons, so it gives false.
         /// </summary>
